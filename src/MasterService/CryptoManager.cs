@@ -38,7 +38,7 @@ namespace MasterService
             int RSA_KEY_SIZE = 1024;
             string PUBLIC_KEY =
                 "<RSAKeyValue>" +
-                "<Modulus>7pEeb6165dMg7a+JzhF4o7WQ4onOq+GCCo3WtoCHLP5Gska+eyKWHRSGhnbX7Ur2XXBkwc+hUF4zxYl4n8m2GXnp6gOIZ+qelpFVpxf8iy44P0J6H6QjqqzCPuM8rw7AM03LiZ+BFgi9nMga2Fvz6ILfTF6y7dVPz1AgDrXOPiE=</Modulus>" +
+                "<Modulus>4qbb7KQdL2/p6fOKMJVy4z+p/+yAtf+5lDuAdKqfe8VrxKH/IVqhhAVNenFzhD/SEup4t/MLLgVjZx8aJ4JLJwn2FIaJjYkleewPrZVFCvUehlBi4AonorqI0zZ6O6q3PuFDigrNSUycBO+AMsbpxRSFRX6Wzoe5hvFgsX1clMU=</Modulus>" +
                 "<Exponent>AQAB</Exponent>" +
                 "</RSAKeyValue>";
 
@@ -77,14 +77,14 @@ namespace MasterService
             int RSA_KEY_SIZE = 1024;
             string PRIVATE_KEY =
                 "<RSAKeyValue>" +
-                "<Modulus>7pEeb6165dMg7a+JzhF4o7WQ4onOq+GCCo3WtoCHLP5Gska+eyKWHRSGhnbX7Ur2XXBkwc+hUF4zxYl4n8m2GXnp6gOIZ+qelpFVpxf8iy44P0J6H6QjqqzCPuM8rw7AM03LiZ+BFgi9nMga2Fvz6ILfTF6y7dVPz1AgDrXOPiE=</Modulus>" +
+                "<Modulus>4qbb7KQdL2/p6fOKMJVy4z+p/+yAtf+5lDuAdKqfe8VrxKH/IVqhhAVNenFzhD/SEup4t/MLLgVjZx8aJ4JLJwn2FIaJjYkleewPrZVFCvUehlBi4AonorqI0zZ6O6q3PuFDigrNSUycBO+AMsbpxRSFRX6Wzoe5hvFgsX1clMU=</Modulus>" +
                 "<Exponent>AQAB</Exponent>" +
-                "<P>RSA_PRIVATE_P_PLACEHOLDER</P>" +
-                "<Q>RSA_PRIVATE_Q_PLACEHOLDER</Q>" +
-                "<DP>RSA_PRIVATE_DP_PLACEHOLDER</DP>" +
-                "<DQ>RSA_PRIVATE_DQ_PLACEHOLDER</DQ>" +
-                "<InverseQ>RSA_PRIVATE_INVERSEQ_PLACEHOLDER</InverseQ>" +
-                "<D>RSA_PRIVATE_D_PLACEHOLDER</D>" +
+                "<P>9sZAnQCSSzCiG6Ukwc5WfEq0GAKRwU9ZGaTMc1eFr6CJ55wWbmAzKXgDP184bHRTVIPnp1lduwAI+xg0XJL3LQ==</P>" +
+                "<Q>6yAGDDxUswLmU8ocynUpOFDvH7CxKSP0vb/Ts9CME3Jw7Nbmi8Gs78CohhPvUHLPQ5WNvMZ1tzRpPsyyps0S+Q==</Q>" +
+                "<DP>cySP83HX0NORYBrPKsrPGdF1dJqGTc9rQIbfipX037yle/cdlES4uomv4jrYxeoFE7M0PKZ7EIz0o8xoaiV8xQ==</DP>" +
+                "<DQ>zbs3j306n2fqIWa3ym65oo0urovseBL+EwnGM5BHAL0iEhn3oFHW//GTg73tqHbM5FX3rzX3ylYRwOFbcJgAAQ==</DQ>" +
+                "<InverseQ>HeQe2ZcbF6iQJrfsvB4u8ZZy9qfn0wJhQVoEc8YO1fyYeeTerzulDA4UnModCKJGWSssqg1QvmceoESXhlf+Mg==</InverseQ>" +
+                "<D>sYdq+bcuWQq62JH26skUnSUvvhL8WhH8xTu6CSfgFa10FSeiU/jOTD9vCXo1th/bJw/bEJJhbmGwE4TMEqg+vdLcVi6BrG1mxvUMHrMLL4yPONwMKfE8acUkhI36mHIlO1wiOmwVJyimJ6AFaWEk4Sq9s9oW2eJoQ+rYHqdgBSE=</D>" +
                 "</RSAKeyValue>";
 
             RSACryptoServiceProvider rsaCryptoServiceProvider = new RSACryptoServiceProvider(RSA_KEY_SIZE);

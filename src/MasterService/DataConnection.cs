@@ -6,6 +6,7 @@ using System.Text;
 using System.Xml;
 using Microsoft.Win32;
 using Npgsql;
+using MasterService.Web.Handlers;
 
 namespace MasterService
 {

@@ -6,6 +6,7 @@ using System.Security.AccessControl;
 using System.Resources;
 using System.Diagnostics;
 using System.Web.Util;
+using MasterService.Web.Handlers;
 
 namespace MasterService
 {

@@ -59,7 +59,7 @@ namespace MasterService
         {
             // Relies on init() having run. With Timeout=5 a failed open gives up after 5 seconds,
             // and each query may run for 60 seconds.
-            var l_connectionstring = string.Format("Server=localhost; Port={0}; User Id=postgres;Password={1};Database={2};Encoding=UNICODE;CommandTimeout=60;Timeout=5;Pooling=true;MaxPoolSize=50;MinPoolSize=5;ConnectionIdleLifetime=60", m_postgresPort, m_postgresPassword, m_dbName);
+            var l_connectionstring = string.Format("Server=localhost; Port={0}; User Id=postgres;Password={1};Database={2};Encoding=UTF8;CommandTimeout=60;Timeout=5;Pooling=true;MaxPoolSize=50;MinPoolSize=5;ConnectionIdleLifetime=60", m_postgresPort, m_postgresPassword, m_dbName);
             m_connection = new NpgsqlConnection(l_connectionstring);
             m_connection.Open();
 
@@ -138,7 +138,7 @@ namespace MasterService
 
             try
             {
-                var l_connectionstring = string.Format("Server=localhost; Port={0}; User Id=postgres;Password={1};Database={2};Encoding=UNICODE;CommandTimeout=60;Timeout=5;Pooling=true;MaxPoolSize=50;MinPoolSize=5;ConnectionIdleLifetime=60", m_postgresPort, m_postgresPassword, m_dbName);
+                var l_connectionstring = string.Format("Server=localhost; Port={0}; User Id=postgres;Password={1};Database={2};Encoding=UTF8;CommandTimeout=60;Timeout=5;Pooling=true;MaxPoolSize=50;MinPoolSize=5;ConnectionIdleLifetime=60", m_postgresPort, m_postgresPassword, m_dbName);
                 NpgsqlConnection l_connection = new NpgsqlConnection(l_connectionstring);
                 l_connection.Open();
 

@@ -1,25 +1,34 @@
 namespace MasterService.PritaRio {
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
-    public class PayServiceSoapClient : System.ServiceModel.ClientBase<MasterService.PritaRio.PayServiceSoap>, MasterService.PritaRio.PayServiceSoap {
+    public class PayService : System.ServiceModel.ClientBase<MasterService.PritaRio.PayServiceSoap>, MasterService.PritaRio.PayServiceSoap {
 
-        public PayServiceSoapClient() {
+        public PayService() {
         }
 
-        public PayServiceSoapClient(string endpointConfigurationName) : 
+        public PayService(string endpointConfigurationName) : 
                 base(endpointConfigurationName) {
         }
 
-        public PayServiceSoapClient(string endpointConfigurationName, string remoteAddress) : 
+        public PayService(string endpointConfigurationName, string remoteAddress) : 
                 base(endpointConfigurationName, remoteAddress) {
         }
 
-        public PayServiceSoapClient(string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) : 
+        public PayService(string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) : 
                 base(endpointConfigurationName, remoteAddress) {
         }
 
-        public PayServiceSoapClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
+        public PayService(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
                 base(binding, remoteAddress) {
+        }
+
+        /// <summary>
+        /// The pay service's address. The setting PayServiceUrl, when present, takes the place of the
+        /// address that a caller gives.
+        /// </summary>
+        public string Url {
+            get { return base.Endpoint.Address.Uri.ToString(); }
+            set { base.Endpoint.Address = new System.ServiceModel.EndpointAddress(System.Configuration.ConfigurationManager.AppSettings["PayServiceUrl"] ?? value); }
         }
 
         public string chargeNow(string i_adminUser, string i_adminPassword, int i_payerId, double i_amount) {

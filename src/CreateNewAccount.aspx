@@ -1,0 +1,2 @@
+<%@ Page Language="C#" Inherits="CreateNewAccount" %>
+<html><body></body></html>

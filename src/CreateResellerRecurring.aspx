@@ -1,0 +1,2 @@
+<%@ Page Language="C#" Inherits="CreateResellerRecurring" %>
+<html><body></body></html>

@@ -1,0 +1,2 @@
+<%@ Page Language="C#" Inherits="CreateResellerRecurringSuccess" %>
+<html><body></body></html>

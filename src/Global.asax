@@ -1,0 +1,1 @@
+<%@ Application Inherits="MasterService.Global" Language="C#" %>

@@ -1,0 +1,2 @@
+<%@ Page Language="C#" Inherits="ResourceUpload" %>
+<html><body></body></html>

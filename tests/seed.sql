@@ -1,0 +1,1 @@
+-- Test data: filled in by the tests' own issues.
