@@ -1,1 +1,46 @@
--- Test data: filled in by the tests' own issues.
+-- Test data, loaded after host/schema.sql by tests/run.sh.
+
+-- Reseller 10 uses its white label; reseller 11 doesn't. Both are paid up front (payer -1).
+INSERT INTO business_info (business_id, business_name, source_id, application_id, reseller_id, payer_id, account_status)
+    VALUES (10, 'White Reseller', 0, 3, 1, -1, 2), (11, 'Plain Reseller', 0, 3, 1, -1, 2);
+INSERT INTO resellers (business_id, custom_studio, use_white_label, default_privilege_id, theme_id, adnet_account_id, pricing_method)
+    VALUES (10, '<Studio><Application><Logo tooltip="White" /></Application></Studio>', true, 10, 0, 7, 1),
+           (11, '<Studio />', false, 11, 0, 8, 1);
+INSERT INTO privileges VALUES (10, 10, 'privilege', '<Groups><Group name="Screens" visible="1"/></Groups>'),
+                              (11, 11, 'privilege', '<Groups/>'), (12, 10, 'viewer', '<Groups/>');
+INSERT INTO users VALUES ('reseller@white.example', 'white-pw'), ('reseller@plain.example', 'plain-pw');
+INSERT INTO business_users (user_id, business_id, privilege_id) VALUES ('reseller@white.example', 10, 10), ('reseller@plain.example', 11, 11);
+
+-- Customers 20 to 25 of reseller 10, and template 26 of reseller 10 for clients from 6.0 on.
+INSERT INTO business_info (business_id, business_name, business_description, source_id, application_id, reseller_id, account_status)
+    VALUES (20, 'Customer Twenty', 'Shop', 0, 2, 10, 2), (21, 'Customer TwentyOne', '', 0, 2, 10, 2),
+           (22, 'Customer TwentyTwo', '', 0, 2, 10, 2), (23, 'Customer TwentyThree', '', 0, 2, 10, 2),
+           (24, 'Customer TwentyFour', '', 0, 2, 10, 2), (25, 'Customer TwentyFive', '', 0, 2, 1, 1),
+           (26, 'Touch template', 'For touch screens', 0, 2, 10, 2);
+INSERT INTO customers (business_id, max_monitors, max_data_storage, studio_type, web_token, allow_sharing, adnet_customer_id)
+    VALUES (20, 1000, 25, 0, '123456', true, 30), (21, 1000, 25, 1, null, true, 31), (22, 1000, 25, 0, null, false, 32),
+           (23, 1000, 25, 0, null, false, 33), (24, 1000, 25, 0, null, false, 34), (25, 1000, 25, 0, null, false, 35),
+           (26, 1000, 25, 0, null, false, 36);
+INSERT INTO users VALUES ('customer20@mail.example', 'c20-pw'), ('customer21@mail.example', 'c21-pw'),
+    ('customer22@mail.example', 'c22-pw'), ('customer23@mail.example', 'c23-pw'), ('customer24@mail.example', 'c24-pw'),
+    ('customer25@mail.example', 'c25-pw');
+INSERT INTO business_users (user_id, business_id, privilege_id) VALUES ('customer20@mail.example', 20, 10),
+    ('customer21@mail.example', 21, 10), ('customer22@mail.example', 22, 10), ('customer23@mail.example', 23, 10),
+    ('customer24@mail.example', 24, 12), ('customer25@mail.example', 25, 1);
+INSERT INTO reseller_templates (reseller_template_id, business_id, preview_url, min_version, filter_touch)
+    VALUES (2, 26, 'http://127.0.0.1:8080/WebService/SignageStudio.aspx', '6.0', 1);
+
+-- An app for clients from 4.0 on, with a component and its mime type, and one for 9.0 on.
+INSERT INTO apps VALUES (100, 'Player', 'player_help', 'Plays campaigns', false, false, 0, '4.0'),
+                        (101, 'Future', 'future_help', 'Not yet', true, false, 9.99, '9.0');
+INSERT INTO app_components VALUES (1000, 100, 3000, 'Video', '1.2', 'Video.swf', 'Video.swf', null, true, true, null, true),
+                                  (1001, 101, 3001, 'Later', '1.0', 'Later.swf', null, null, false, false, null, null);
+INSERT INTO app_component_mime_types VALUES (1000, 'video/mp4', 'resources', 'Video');
+INSERT INTO reseller_apps VALUES (10, 101, true);
+INSERT INTO weathers VALUES (1, 'Sunny', 'Sunny.swf', 'SunnyClass');
+
+-- A second local with its own password, and more strings with their history.
+INSERT INTO localization_locals VALUES (11, 'fr_FR', 'fr', 1, 'fr-password');
+INSERT INTO localization_bundles VALUES (2, 'player');
+INSERT INTO localization_strings VALUES (2, 'welcome', 0, 'Bienvenue', 0, 11, 1), (3, 'goodbye', 0, 'Goodbye', 0, 10, 1),
+    (4, 'goodbye', 1, 'Good bye', 0, 10, 1), (5, 'play', 0, 'Play "now"', 0, 10, 2), (6, 'goodbye', 0, 'Au revoir', 0, 11, 1);
