@@ -1,8 +1,8 @@
 -- Test data, loaded after host/schema.sql by tests/run.sh.
 
--- Reseller 10 uses its white label; reseller 11 doesn't. Both are paid up front (payer -1).
+-- Reseller 10 is paid up (status 4, payer -2) and uses its white label; reseller 11 (payer -1) doesn't.
 INSERT INTO business_info (business_id, business_name, source_id, application_id, reseller_id, payer_id, account_status)
-    VALUES (10, 'White Reseller', 0, 3, 1, -1, 2), (11, 'Plain Reseller', 0, 3, 1, -1, 2);
+    VALUES (10, 'White Reseller', 0, 3, 1, -2, 4), (11, 'Plain Reseller', 0, 3, 1, -1, 2);
 INSERT INTO resellers (business_id, custom_studio, use_white_label, default_privilege_id, theme_id, adnet_account_id, pricing_method)
     VALUES (10, '<Studio><Application><Logo tooltip="White" /></Application></Studio>', true, 10, 0, 7, 1),
            (11, '<Studio />', false, 11, 0, 8, 1);
@@ -44,3 +44,20 @@ INSERT INTO localization_locals VALUES (11, 'fr_FR', 'fr', 1, 'fr-password');
 INSERT INTO localization_bundles VALUES (2, 'player');
 INSERT INTO localization_strings VALUES (2, 'welcome', 0, 'Bienvenue', 0, 11, 1), (3, 'goodbye', 0, 'Goodbye', 0, 10, 1),
     (4, 'goodbye', 1, 'Good bye', 0, 10, 1), (5, 'play', 0, 'Play "now"', 0, 10, 2), (6, 'goodbye', 0, 'Au revoir', 0, 11, 1);
+
+-- Customer 27 of the provider, to be upgraded to a reseller.
+INSERT INTO business_info (business_id, business_name, source_id, application_id, reseller_id, account_status)
+    VALUES (27, 'Customer TwentySeven', 0, 2, 1, 2);
+INSERT INTO customers (business_id, max_monitors, max_data_storage, studio_type) VALUES (27, 1000, 25, 0);
+INSERT INTO users VALUES ('customer27@mail.example', 'c27-pw');
+INSERT INTO business_users (user_id, business_id, privilege_id) VALUES ('customer27@mail.example', 27, 1);
+
+-- Resellers for the billing status sync: payers -2 and -3 are blocked, -1 pays up front, 777777 is
+-- unknown to the pay service; 12 pays through a checkout profile of payer 900.
+INSERT INTO business_info (business_id, business_name, source_id, application_id, reseller_id, payer_id, account_status)
+    VALUES (12, 'Paying Reseller', 0, 3, 1, 900, 2), (13, 'Reseller Minus Two', 0, 3, 1, -2, 2),
+           (14, 'Reseller Minus Three', 0, 3, 1, -3, 2), (15, 'Reseller Minus One', 0, 3, 1, -1, 4),
+           (16, 'Reseller Not Found', 0, 3, 1, 777777, 3);
+INSERT INTO resellers (business_id, custom_studio, use_white_label, default_privilege_id, adnet_account_id)
+    VALUES (12, '<Studio />', false, 1, 1), (13, '<Studio />', false, 1, 1), (14, '<Studio />', false, 1, 1),
+           (15, '<Studio />', true, 1, 1), (16, '<Studio />', true, 1, 1);

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Xml;
 using Xunit;
 
@@ -7,6 +9,11 @@ using Xunit;
 /// </summary>
 public class HostTests
 {
+    public HostTests()
+    {
+        Site.Enter();
+    }
+
     [Fact]
     public void ServicesAnswerOverSoapFromTheDatabase()
     {
@@ -41,5 +48,16 @@ public class HostTests
         Assert.Contains("ModuleService", Site.Get("ModuleService.asmx"));
         Assert.StartsWith("SimpleLoginService is working!", Site.Soap("SimpleLoginService.asmx", "TestMethod").InnerText);
         Assert.Matches("^[0-9]{7}$", Site.Soap("SimpleLoginService.asmx", "GetToken").InnerText);
+    }
+
+    [Fact]
+    public void HostsStatusSyncRunsItsFirstCycle()
+    {
+        // The host's thread log, in its working folder; the cycle runs a minute after the start.
+        DateTime started = File.GetLastWriteTime(Path.Combine(Site.Root, "host/run/fastcgi.pid"));
+        string log = Path.Combine(Site.Root, "host/run/C:/log/dev/MasterService/thread/" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
+        Assert.True(Wait.Until(() => File.ReadAllLines(log).Any(line => line.Contains("[CYCLE-END] DataConnection.run cycle 1 succeeded")
+            && DateTime.Parse(line.Substring(1, 19)) >= started.AddSeconds(-1)), 150));
+        Assert.Equal(4, MasterService.Sql.instantCommand("SELECT account_status FROM business_info WHERE business_id=13").Tables[0].Rows[0][0]);
     }
 }
