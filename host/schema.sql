@@ -46,6 +46,16 @@ CREATE TABLE resellers (
     pricing_method integer
 );
 
+-- SELECT * over business_info and customers reads the first from_template_id, business_info's: it
+-- follows the customer's own.
+CREATE FUNCTION customers_from_template_id() RETURNS trigger AS $$
+BEGIN
+    UPDATE business_info SET from_template_id = NEW.from_template_id WHERE business_id = NEW.business_id;
+    RETURN NEW;
+END $$ LANGUAGE plpgsql;
+CREATE TRIGGER customers_from_template_id AFTER INSERT OR UPDATE OF from_template_id ON customers
+    FOR EACH ROW EXECUTE FUNCTION customers_from_template_id();
+
 CREATE TABLE users (
     user_id text PRIMARY KEY,
     user_password text

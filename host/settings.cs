@@ -20,7 +20,10 @@ emails.SetValue("fromEmail", "accounts@quadelin.example");
 emails.SetValue("password", "");
 emails.SetValue("customMailServer", 1);
 emails.SetValue("smtpClientHost", "127.0.0.1");
-emails.SetValue("customCredential", 0);
+// Mono's SmtpClient refuses default credentials; the mail sink takes any and asks for none.
+emails.SetValue("customCredential", 1);
+emails.SetValue("customCredentialUser", "mail-user");
+emails.SetValue("customCredentialPassword", "mail-password");
 RegistryKey pritaRio = velveTra.CreateSubKey("PritaRio");
 pritaRio.SetValue("adminUser", "pay-admin");
 pritaRio.SetValue("adminPassword", "pay-password");

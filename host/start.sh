@@ -22,7 +22,7 @@ dotnet build "$ROOT/src/MasterService.csproj" -nologo -v q
 # Stop what an earlier run started.
 bash "$ROOT/host/stop.sh"
 sleep 1
-mkdir -p "$RUN/tmp" "$RUN/eventlog" "$RUN/mail" "$RUN/resources" "$RUN/C:/log/dev/MasterService/thread" "$RUN/C:/log/dev/MasterService/errors"
+mkdir -p "$RUN/tmp" "$RUN/eventlog" "$RUN/mail/tmp" "$RUN/mail/new" "$RUN/mail/cur" "$RUN/resources" "$RUN/C:/log/dev/MasterService/thread" "$RUN/C:/log/dev/MasterService/errors"
 
 # PostgreSQL, with the password that the settings give.
 pg_ctlcluster 15 main start >/dev/null 2>&1 || pg_ctlcluster 15 main status >/dev/null

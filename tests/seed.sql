@@ -61,3 +61,26 @@ INSERT INTO business_info (business_id, business_name, source_id, application_id
 INSERT INTO resellers (business_id, custom_studio, use_white_label, default_privilege_id, adnet_account_id)
     VALUES (12, '<Studio />', false, 1, 1), (13, '<Studio />', false, 1, 1), (14, '<Studio />', false, 1, 1),
            (15, '<Studio />', true, 1, 1), (16, '<Studio />', true, 1, 1);
+
+-- Accounts to delete: customer 28, and reseller 17 with its customer 29.
+INSERT INTO business_info (business_id, business_name, source_id, application_id, reseller_id, payer_id, account_status)
+    VALUES (28, 'Customer TwentyEight', 0, 2, 1, null, 2), (17, 'Reseller Seventeen', 0, 3, 1, -1, 2),
+           (29, 'Customer TwentyNine', 0, 2, 17, null, 2);
+INSERT INTO customers (business_id, max_monitors, max_data_storage, studio_type) VALUES (28, 1000, 25, 0), (29, 1000, 25, 0);
+INSERT INTO resellers (business_id, custom_studio, default_privilege_id, adnet_account_id) VALUES (17, '<Studio />', 17, 1);
+INSERT INTO privileges VALUES (17, 17, 'privilege', '<Groups/>');
+INSERT INTO users VALUES ('customer28@mail.example', 'c28-pw'), ('reseller17@mail.example', 'r17-pw'), ('customer29@mail.example', 'c29-pw');
+INSERT INTO business_users (user_id, business_id, privilege_id) VALUES ('customer28@mail.example', 28, 1),
+    ('reseller17@mail.example', 17, 17), ('customer29@mail.example', 29, 17);
+
+-- Unverified accounts: customer 30, customer 31 on a source that doesn't exist, reseller 18, and
+-- customer 32 of the provider named VelveTra, which gets the verified account email.
+INSERT INTO business_info (business_id, business_name, source_id, application_id, reseller_id, payer_id, account_status)
+    VALUES (30, 'Customer Thirty', 0, 2, 1, null, 0), (31, 'Customer ThirtyOne', 5, 2, 1, null, 0),
+           (18, 'Reseller Eighteen', 0, 3, 1, -1, 0), (32, 'VelveTra', 0, 2, 1, null, 0);
+INSERT INTO customers (business_id, max_monitors, max_data_storage, studio_type) VALUES (30, 1000, 25, 0), (31, 1000, 25, 0), (32, 1000, 25, 0);
+INSERT INTO resellers (business_id, custom_studio, default_privilege_id, adnet_account_id) VALUES (18, '<Studio />', 1, 1);
+INSERT INTO users VALUES ('customer30@mail.example', 'c30-pw'), ('customer31@mail.example', 'c31-pw'),
+    ('reseller18@mail.example', 'r18-pw'), ('velvetra@mail.example', 'v-pw');
+INSERT INTO business_users (user_id, business_id, privilege_id) VALUES ('customer30@mail.example', 30, 1),
+    ('customer31@mail.example', 31, 1), ('reseller18@mail.example', 18, 1), ('velvetra@mail.example', 32, 1);

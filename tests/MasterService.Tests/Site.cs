@@ -101,4 +101,50 @@ public static class Site
         using (WebClient client = new WebClient())
             return client.DownloadString(Url + i_path);
     }
+
+    /// <summary>
+    /// The mails that the mail sink received for i_to, oldest first.
+    /// </summary>
+    public static string[] MailsTo(string i_to)
+    {
+        return Directory.GetFiles(Path.Combine(Root, "host/run/mail/new")).OrderBy(File.GetLastWriteTime)
+            .Select(File.ReadAllText).Where(mail => mail.Contains("X-RcptTo: " + i_to)).ToArray();
+    }
+
+    /// <summary>
+    /// Restarts the host's application, as a change of its Web.config does, so that it loads what
+    /// the tests wrote to the database.
+    /// </summary>
+    public static void RestartHost()
+    {
+        File.SetLastWriteTime(Path.Combine(Root, "src/Web.config"), DateTime.Now);
+        Thread.Sleep(3000);
+    }
+}
+
+/// <summary>
+/// A POST of a multipart body to a page, as the host hands it to ASP.NET.
+/// </summary>
+public class PostRequest : System.Web.Hosting.SimpleWorkerRequest
+{
+    byte[] m_body;
+    string m_contentType;
+
+    public PostRequest(string i_page, string i_query, string i_contentType, byte[] i_body)
+        : base("/WebService", AppDomain.CurrentDomain.BaseDirectory, i_page, i_query, TextWriter.Null)
+    {
+        m_body = i_body;
+        m_contentType = i_contentType;
+    }
+
+    public override string GetHttpVerbName() { return "POST"; }
+    public override byte[] GetPreloadedEntityBody() { return m_body; }
+    public override bool IsEntireEntityBodyIsPreloaded() { return true; }
+
+    public override string GetKnownRequestHeader(int i_index)
+    {
+        if (i_index == HeaderContentType) return m_contentType;
+        if (i_index == HeaderContentLength) return m_body.Length.ToString();
+        return base.GetKnownRequestHeader(i_index);
+    }
 }
