@@ -84,3 +84,19 @@ INSERT INTO users VALUES ('customer30@mail.example', 'c30-pw'), ('customer31@mai
     ('reseller18@mail.example', 'r18-pw'), ('velvetra@mail.example', 'v-pw');
 INSERT INTO business_users (user_id, business_id, privilege_id) VALUES ('customer30@mail.example', 30, 1),
     ('customer31@mail.example', 31, 1), ('reseller18@mail.example', 18, 1), ('velvetra@mail.example', 32, 1);
+
+-- Reseller 19 (paid up), managed in-process, with customers 33 to 35; 36 is the provider's.
+INSERT INTO business_info (business_id, business_name, source_id, application_id, reseller_id, payer_id, account_status)
+    VALUES (19, 'Reseller Nineteen', 0, 3, 1, -2, 4), (33, 'Customer ThirtyThree', 0, 2, 19, null, 2),
+           (34, 'Customer ThirtyFour', 0, 2, 19, null, 2), (35, 'Customer ThirtyFive', 0, 2, 19, null, 2),
+           (36, 'Customer ThirtySix', 0, 2, 1, null, 2);
+INSERT INTO resellers (business_id, custom_studio, use_white_label, default_privilege_id, adnet_account_id)
+    VALUES (19, '<Studio />', true, 19, 1);
+INSERT INTO privileges VALUES (19, 19, 'privilege', '<Groups/>');
+INSERT INTO customers (business_id, max_monitors, max_data_storage, studio_type, web_token, allow_sharing)
+    VALUES (33, 1000, 25, 0, '111111', true), (34, 1000, 25, 0, null, true), (35, 1000, 25, 0, null, false), (36, 1000, 25, 0, null, false);
+INSERT INTO users VALUES ('reseller19@mail.example', 'r19-pw'), ('customer33@mail.example', 'c33-pw'),
+    ('customer34@mail.example', 'c34-pw'), ('customer35@mail.example', 'c35-pw'), ('customer36@mail.example', 'c36-pw');
+INSERT INTO business_users (user_id, business_id, privilege_id) VALUES ('reseller19@mail.example', 19, 19),
+    ('customer33@mail.example', 33, 19), ('customer34@mail.example', 34, 19), ('customer35@mail.example', 35, 19),
+    ('customer36@mail.example', 36, 1);

@@ -94,9 +94,10 @@ namespace MasterService
 
         void Application_Error(Object sender, EventArgs e)
         {
-            // GetLastError can return null when no error is pending, in which case
-            // GetBaseException would throw here.
-            Exception error = Server.GetLastError().GetBaseException();
+            // GetLastError returns null when no error is pending: then there is nothing to log.
+            Exception error = Server.GetLastError()?.GetBaseException();
+            if (error == null)
+                return;
             
             Log.Error("Application_Error", error);
             Diagnostics.Trace("[ERROR] Application_Error: " + error.Message);
@@ -126,9 +127,7 @@ namespace MasterService
             EventViewer eventViewer = Application["eventViewer"] as EventViewer;
             if (eventViewer != null)
             {
-                // Session_End logs the same name and level as Session_Start, so the two events
-                // can't be told apart in the log.
-                eventViewer.log("Session_Start",
+                eventViewer.log("Session_End",
                     SCL.OCLSessionStart);
             }
         }

@@ -111,27 +111,26 @@ namespace MasterService
 
                 // Runs after every write, but the throttle inside CleanupOldFiles lets it work
                 // only once every 24 hours.
-                CleanupOldFiles(dir, 10);
+                CleanupOldFiles(10);
             }
             catch { /* Silently fail to prevent log loops */ }
         }
 
-        private static void CleanupOldFiles(string dir, int keepDays)
+        private static void CleanupOldFiles(int keepDays)
         {
             try
             {
-                // The throttle time is shared by both folders, so each run cleans only the folder
-                // being written at that moment. The first write after start always triggers a
-                // cleanup.
+                // The throttle time is shared by both folders, so each run cleans both. The first
+                // write after start always triggers a cleanup.
                 if ((DateTime.Now - _lastCleanup).TotalHours < 24) return;
                 _lastCleanup = DateTime.Now;
 
                 // yyyy-MM-dd names sort by date, so sorting by name newest first keeps the 10 most
-                // recent files and deletes the rest.
-                var files = Directory.GetFiles(dir, "*.txt")
+                // recent files of each folder and deletes the rest.
+                var files = new[] { _threadDir, _errorsDir }.SelectMany(folder => Directory.GetFiles(folder, "*.txt")
                     .Select(f => new FileInfo(f))
                     .OrderByDescending(f => f.Name)
-                    .Skip(keepDays)
+                    .Skip(keepDays))
                     .ToList();
 
                 foreach (var file in files)

@@ -49,6 +49,7 @@ namespace MasterService
         static long _totalConnectionTimeMs = 0;
         static long _slowConnections = 0;
         static long _maxConnectionTimeMs = 0;
+        static readonly object _maxConnectionTimeLock = new object();
         /// <summary>
         /// An open that takes longer than this counts as slow and is traced. Pool waits and server
         /// trouble both show up here.
@@ -147,10 +148,10 @@ namespace MasterService
 
                 // Track connection time statistics
                 Interlocked.Add(ref _totalConnectionTimeMs, l_elapsedMs);
-                // This check and the write after it are separate steps, so two threads can
-                // interleave between them.
-                if (l_elapsedMs > _maxConnectionTimeMs)
-                    _maxConnectionTimeMs = l_elapsedMs;
+                // The check and the write after it hold one lock, so no thread's longer time is lost.
+                lock (_maxConnectionTimeLock)
+                    if (l_elapsedMs > _maxConnectionTimeMs)
+                        _maxConnectionTimeMs = l_elapsedMs;
 
                 // Log slow connections (potential pool exhaustion or PostgreSQL issues)
                 if (l_elapsedMs > SlowConnectionThresholdMs)

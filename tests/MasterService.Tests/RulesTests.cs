@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
 using MasterService;
 using Xunit;
 
@@ -51,5 +54,57 @@ public class RulesTests
         // The first error, then the different one: the two repeats are only counted.
         Assert.Equal(2, text.Split(new[] { message }, StringSplitOptions.None).Length - 1);
         Assert.Contains("above error repeated 2 more times", text.Substring(text.IndexOf(message)));
+    }
+
+    [Fact]
+    public void LogCleanupKeepsTheNewestTenFilesOfBothFolders()
+    {
+        Log.Info("log cleanup test");
+        FieldInfo threadDir = typeof(Log).GetField("_threadDir", BindingFlags.Static | BindingFlags.NonPublic);
+        FieldInfo errorsDir = typeof(Log).GetField("_errorsDir", BindingFlags.Static | BindingFlags.NonPublic);
+        object[] saved = { threadDir.GetValue(null), errorsDir.GetValue(null) };
+        string root = Path.Combine(Path.GetTempPath(), "log-cleanup-" + Guid.NewGuid());
+        try
+        {
+            foreach (string folder in new[] { "thread", "errors" })
+            {
+                Directory.CreateDirectory(Path.Combine(root, folder));
+                for (int day = 1; day <= 12; day++)
+                    File.WriteAllText(Path.Combine(root, folder, "2020-01-" + day.ToString("00") + ".txt"), "old");
+            }
+            threadDir.SetValue(null, Path.Combine(root, "thread"));
+            errorsDir.SetValue(null, Path.Combine(root, "errors"));
+            typeof(Log).GetField("_lastCleanup", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, DateTime.MinValue);
+
+            Log.Info("a line that starts the cleanup");
+            Assert.Equal(10, Directory.GetFiles(Path.Combine(root, "thread")).Length);
+            Assert.Equal(10, Directory.GetFiles(Path.Combine(root, "errors")).Length);
+            Assert.False(File.Exists(Path.Combine(root, "errors", "2020-01-02.txt")));
+            Assert.True(File.Exists(Path.Combine(root, "errors", "2020-01-03.txt")));
+        }
+        finally
+        {
+            threadDir.SetValue(null, saved[0]);
+            errorsDir.SetValue(null, saved[1]);
+            Directory.Delete(root, true);
+        }
+    }
+
+    [Fact]
+    public void SqlRecordsItsLongestOpenUnderALock()
+    {
+        Site.Enter();
+        object maxLock = typeof(Sql).GetField("_maxConnectionTimeLock", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        Task<Npgsql.NpgsqlConnection> open;
+        lock (maxLock)
+        {
+            open = Task.Run(() => Sql.openConnection());
+            // The open waits for the lock to record its time.
+            Assert.False(open.Wait(3000));
+        }
+        Assert.True(open.Wait(10000));
+        Assert.NotNull(open.Result);
+        Sql.closeConnection(open.Result);
+        Assert.Matches(@"Max: [0-9]+ms", Sql.GetConnectionStats());
     }
 }

@@ -67,7 +67,16 @@ public static class Site
     /// </summary>
     public static bool EventLogHas(string i_folder, string i_text)
     {
-        return Directory.Exists(i_folder) && Directory.GetFiles(i_folder, "*.log", SearchOption.AllDirectories).Any(f => File.ReadAllText(f).Contains(i_text));
+        return EventLogHas(i_folder, i_text, DateTime.MinValue);
+    }
+
+    /// <summary>
+    /// The same, among the entries written since i_since.
+    /// </summary>
+    public static bool EventLogHas(string i_folder, string i_text, DateTime i_since)
+    {
+        return Directory.Exists(i_folder) && Directory.GetFiles(i_folder, "*.log", SearchOption.AllDirectories)
+            .Any(f => File.GetLastWriteTime(f) >= i_since && File.ReadAllText(f).Contains(i_text));
     }
 
     public static string OwnEventLog { get { return Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE").Substring("local:".Length); } }
