@@ -100,3 +100,10 @@ INSERT INTO users VALUES ('reseller19@mail.example', 'r19-pw'), ('customer33@mai
 INSERT INTO business_users (user_id, business_id, privilege_id) VALUES ('reseller19@mail.example', 19, 19),
     ('customer33@mail.example', 33, 19), ('customer34@mail.example', 34, 19), ('customer35@mail.example', 35, 19),
     ('customer36@mail.example', 36, 1);
+
+-- Customer 37 of the provider uses the lite studio.
+INSERT INTO business_info (business_id, business_name, source_id, application_id, reseller_id, account_status)
+    VALUES (37, 'Lite Customer', 0, 2, 1, 1);
+INSERT INTO customers (business_id, max_monitors, max_data_storage, studio_lite, studio_type) VALUES (37, 1000, 25, true, 1);
+INSERT INTO users VALUES ('lite37@mail.example', 'lite-pw');
+INSERT INTO business_users (user_id, business_id, privilege_id) VALUES ('lite37@mail.example', 37, 1);

@@ -30,9 +30,4 @@ namespace MasterService
         public const int OCLInformation = 2;
         public const int OCLSessionStart = 3;
     }
-
-    public class AccountService
-    {
-        public static EventViewer m_eventViewer;
-    }
 }

@@ -147,6 +147,25 @@ public class AccountTests
     }
 
     [Fact]
+    public void AccountStatusLiteToProAndTheFixedAnswers()
+    {
+        NewAccountService service = new NewAccountService();
+        Assert.Equal(1, service.GetAccountStatus(37));
+        Assert.Equal(0, service.GetAccountStatus(99999));
+        Assert.False(service.ConvertLiteToPro(Site.Encrypt("lite37@mail.example", "lite-pw")));
+
+        Assert.False(m_data.ConvertLiteToPro("lite37@mail.example", "wrong"));
+        Assert.True(m_data.ConvertLiteToPro("lite37@mail.example", "lite-pw"));
+        Assert.Equal(0, ((CustomerInfo)m_data.GetBusinessInfo(37)).studioType);
+        Assert.Equal(false, DbValue("SELECT studio_lite FROM customers WHERE business_id=37"));
+        Assert.False(m_data.ConvertLiteToPro("reseller@white.example", "white-pw"));
+
+        Assert.True(service.SetBillingInfo(37, "lite37@mail.example", "x", 1, "Owner", "4111", "12/30", "123", "Road", "Town", "ST", "12345"));
+        Assert.True(service.UpgradeBusiness("admin@quadelin.example", "admin-password", 37, 10, 25));
+        Assert.Equal(0m, service.CalcMonthlyCharge(10, 25));
+    }
+
+    [Fact]
     public void ResourceUploadSavesThePostedFileInTheResellersFolder()
     {
         string folder = Path.Combine((string)Site.Application["masterResourceDir"], "Resellers/10");

@@ -1,0 +1,7 @@
+namespace MasterService
+{
+    public class AccountService
+    {
+        public static EventViewer m_eventViewer;
+    }
+}
