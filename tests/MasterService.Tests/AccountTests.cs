@@ -23,11 +23,6 @@ public class AccountTests
         m_data = Site.Data;
     }
 
-    static object DbValue(string i_sql)
-    {
-        return Sql.instantCommand(i_sql).Tables[0].Rows[0][0];
-    }
-
     static string BusinessServerLog()
     {
         string log = Path.Combine(Site.Root, "host/run/business-server.log");
@@ -53,7 +48,7 @@ public class AccountTests
         Assert.True(m_data.ResetPassword("customer24@mail.example"));
         string password = Regex.Match(Site.MailsTo("customer24@mail.example").Last(), "your new password is: ([A-Z]{10})").Groups[1].Value;
         Assert.True(m_data.IsValidBusinessPassword("customer24@mail.example", password));
-        Assert.Equal(password, DbValue("SELECT user_password FROM users WHERE user_id='customer24@mail.example'"));
+        Assert.Equal(password, Site.DbValue("SELECT user_password FROM users WHERE user_id='customer24@mail.example'"));
     }
 
     [Fact]
@@ -66,15 +61,15 @@ public class AccountTests
         m_data.DeleteBusiness(Site.Crypto, "VelveTra_BusinessesA", 28);
         Assert.Null(m_data.GetBusinessInfo(28));
         Assert.Null(m_data.GetBusinessUser("customer28@mail.example"));
-        Assert.Equal(0L, DbValue("SELECT count(*) FROM business_info WHERE business_id=28"));
-        Assert.Equal(0L, DbValue("SELECT count(*) FROM users WHERE user_id='customer28@mail.example'"));
+        Assert.Equal(0L, Site.DbValue("SELECT count(*) FROM business_info WHERE business_id=28"));
+        Assert.Equal(0L, Site.DbValue("SELECT count(*) FROM users WHERE user_id='customer28@mail.example'"));
         Assert.Contains("DeleteAccount TEMPLATE_PHRASE_PLACEHOLDER,VelveTra_BusinessesA,28\n", BusinessServerLog());
 
         m_data.DeleteReseller(Site.Crypto, 17);
         Assert.Null(m_data.GetBusinessInfo(17));
-        Assert.Equal(0L, DbValue("SELECT count(*) FROM resellers WHERE business_id=17"));
-        Assert.Equal(0L, DbValue("SELECT count(*) FROM privileges WHERE reseller_id=17"));
-        Assert.Equal(1, DbValue("SELECT reseller_id FROM business_info WHERE business_id=29"));
+        Assert.Equal(0L, Site.DbValue("SELECT count(*) FROM resellers WHERE business_id=17"));
+        Assert.Equal(0L, Site.DbValue("SELECT count(*) FROM privileges WHERE reseller_id=17"));
+        Assert.Equal(1, Site.DbValue("SELECT reseller_id FROM business_info WHERE business_id=29"));
     }
 
     [Fact]
@@ -86,14 +81,14 @@ public class AccountTests
         int businessId = m_data.CreateCustomerAccount(0, "Fresh Shop", "fresh@mail.example", "fresh-pw", 2, -1, 0,
             "Fresh", "Owner", "owner@mail.example", "555", "556", "1 Road", "Town", "ST", "Land", "12345");
         Assert.Equal(0, m_data.GetBusinessInfo(businessId).AccountStatus);
-        Assert.Equal("owner@mail.example", DbValue("SELECT contact_email FROM business_contact_info WHERE business_id=" + businessId));
+        Assert.Equal("owner@mail.example", Site.DbValue("SELECT contact_email FROM business_contact_info WHERE business_id=" + businessId));
         Assert.Contains("businessId=" + businessId, Site.MailsTo("notify@quadelin.example").Last());
         string link = Regex.Match(Site.MailsTo("fresh@mail.example").Last(), @"http://\S+CreateNewAccount\.aspx\?params=[0-9A-F]+").Value;
         Assert.StartsWith(Site.Url, link);
 
         Site.RestartHost();
         Assert.StartsWith("Congratulations, your account is now active", Site.Get(link.Substring(Site.Url.Length)));
-        Assert.Equal(2, DbValue("SELECT account_status FROM business_info WHERE business_id=" + businessId));
+        Assert.Equal(2, Site.DbValue("SELECT account_status FROM business_info WHERE business_id=" + businessId));
         Assert.Contains("SaveTemplateAs TEMPLATE_PHRASE_PLACEHOLDER,fresh@mail.example,fresh-pw,VelveTra_BusinessesA,2\n", BusinessServerLog());
         Assert.StartsWith("Thanks, Account Already Verified!", Site.Get(link.Substring(Site.Url.Length)));
     }
@@ -122,7 +117,7 @@ public class AccountTests
         Assert.Equal(0, m_data.GetBusinessInfo(30).AccountStatus);
 
         Assert.Equal("Account creation FAIL: Can't found business server", m_data.AccountVerification(VerificationParams(31, "customer31@mail.example")));
-        Assert.Equal(0, DbValue("SELECT account_status FROM business_info WHERE business_id=31"));
+        Assert.Equal(0, Site.DbValue("SELECT account_status FROM business_info WHERE business_id=31"));
 
         // A reseller needs no template copied.
         Assert.StartsWith("Congratulations", m_data.AccountVerification(VerificationParams(18, "reseller18@mail.example")));
@@ -157,7 +152,7 @@ public class AccountTests
         Assert.False(m_data.ConvertLiteToPro("lite37@mail.example", "wrong"));
         Assert.True(m_data.ConvertLiteToPro("lite37@mail.example", "lite-pw"));
         Assert.Equal(0, ((CustomerInfo)m_data.GetBusinessInfo(37)).studioType);
-        Assert.Equal(false, DbValue("SELECT studio_lite FROM customers WHERE business_id=37"));
+        Assert.Equal(false, Site.DbValue("SELECT studio_lite FROM customers WHERE business_id=37"));
         Assert.False(m_data.ConvertLiteToPro("reseller@white.example", "white-pw"));
 
         Assert.True(service.SetBillingInfo(37, "lite37@mail.example", "x", 1, "Owner", "4111", "12/30", "123", "Road", "Town", "ST", "12345"));

@@ -20,11 +20,6 @@ public class BillingTests
         m_data = Site.Data;
     }
 
-    static object DbValue(string i_sql)
-    {
-        return Sql.instantCommand(i_sql).Tables[0].Rows[0][0];
-    }
-
     static XmlElement PayerRecurring(int i_payerId)
     {
         PayService payService = new PayService();
@@ -40,8 +35,8 @@ public class BillingTests
         int resellerId = m_data.CreateResellerAccount("New Reseller", "new.reseller@mail.example", "nr-pw", true, 1);
         ResellerInfo reseller = (ResellerInfo)m_data.GetBusinessInfo(resellerId);
         Assert.True(reseller.payerId > 0);
-        Assert.Equal(reseller.payerId, DbValue("SELECT payer_id FROM business_info WHERE business_id=" + resellerId));
-        Assert.Equal(1, DbValue("SELECT pricing_method FROM resellers WHERE business_id=" + resellerId));
+        Assert.Equal(reseller.payerId, Site.DbValue("SELECT payer_id FROM business_info WHERE business_id=" + resellerId));
+        Assert.Equal(1, Site.DbValue("SELECT pricing_method FROM resellers WHERE business_id=" + resellerId));
         XmlElement recurring = PayerRecurring(reseller.payerId);
         Assert.Equal("19.99", recurring.GetAttribute("amount"));
         Assert.Equal("0", recurring.GetAttribute("paymentStatus"));
@@ -63,7 +58,7 @@ public class BillingTests
         // Unpaid at the pay service, so active but not paid up.
         Assert.Equal((int)ACCOUNT_STATUS.ACTIVE, reseller.AccountStatus);
         Assert.Equal(resellerId, m_data.GetBusinessInfo(27).resellerId);
-        Assert.Equal(resellerId, DbValue("SELECT reseller_id FROM business_info WHERE business_id=27"));
+        Assert.Equal(resellerId, Site.DbValue("SELECT reseller_id FROM business_info WHERE business_id=27"));
         Assert.NotEqual("", PayerRecurring(reseller.payerId).GetAttribute("recurringId"));
     }
 
@@ -105,14 +100,14 @@ public class BillingTests
         foreach (int id in blocked)
         {
             Assert.Equal((int)ACCOUNT_STATUS.BLOCKING, m_data.GetBusinessInfo(id).AccountStatus);
-            Assert.Equal(4, DbValue("SELECT account_status FROM business_info WHERE business_id=" + id));
+            Assert.Equal(4, Site.DbValue("SELECT account_status FROM business_info WHERE business_id=" + id));
             Assert.True(((ResellerInfo)m_data.GetBusinessInfo(id)).useWhiteLabel);
-            Assert.Equal(true, DbValue("SELECT use_white_label FROM resellers WHERE business_id=" + id));
+            Assert.Equal(true, Site.DbValue("SELECT use_white_label FROM resellers WHERE business_id=" + id));
         }
         foreach (int id in active)
         {
             Assert.Equal((int)ACCOUNT_STATUS.ACTIVE, m_data.GetBusinessInfo(id).AccountStatus);
-            Assert.Equal(2, DbValue("SELECT account_status FROM business_info WHERE business_id=" + id));
+            Assert.Equal(2, Site.DbValue("SELECT account_status FROM business_info WHERE business_id=" + id));
             Assert.False(((ResellerInfo)m_data.GetBusinessInfo(id)).useWhiteLabel);
         }
     }

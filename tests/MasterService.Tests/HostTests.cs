@@ -58,6 +58,6 @@ public class HostTests
         string log = Path.Combine(Site.Root, "host/run/C:/log/dev/MasterService/thread/" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
         Assert.True(Wait.Until(() => File.ReadAllLines(log).Any(line => line.Contains("[CYCLE-END] DataConnection.run cycle 1 succeeded")
             && DateTime.Parse(line.Substring(1, 19)) >= started.AddSeconds(-1)), 150));
-        Assert.Equal(4, MasterService.Sql.instantCommand("SELECT account_status FROM business_info WHERE business_id=13").Tables[0].Rows[0][0]);
+        Assert.Equal(4, Site.DbValue("SELECT account_status FROM business_info WHERE business_id=13"));
     }
 }

@@ -23,11 +23,6 @@ public class LoginServiceTests
         m_data = Site.Data;
     }
 
-    static object DbValue(string i_sql)
-    {
-        return Sql.instantCommand(i_sql).Tables[0].Rows[0][0];
-    }
-
     [Fact]
     public void BusinessInfo()
     {
@@ -113,7 +108,7 @@ public class LoginServiceTests
         Assert.True(m_data.ChangePassword("customer21@mail.example", "new-pw"));
         Assert.True(m_data.IsValidBusinessPassword("customer21@mail.example", "new-pw"));
         Assert.False(m_data.IsValidBusinessPassword("customer21@mail.example", "c21-pw"));
-        Assert.Equal("new-pw", DbValue("SELECT user_password FROM users WHERE user_id='customer21@mail.example'"));
+        Assert.Equal("new-pw", Site.DbValue("SELECT user_password FROM users WHERE user_id='customer21@mail.example'"));
     }
 
     [Fact]
@@ -127,20 +122,20 @@ public class LoginServiceTests
         Assert.False(m_data.ChangeBusinessName("customer23@mail.example", "wrong", "Renamed"));
         Assert.True(m_data.ChangeBusinessName("customer23@mail.example", "c23-pw", "Renamed"));
         Assert.Equal("Renamed", m_data.GetBusinessInfo(23).BusinessName);
-        Assert.Equal("Renamed", DbValue("SELECT business_name FROM business_info WHERE business_id=23"));
+        Assert.Equal("Renamed", Site.DbValue("SELECT business_name FROM business_info WHERE business_id=23"));
 
         Assert.True(m_data.ChangeAccountStatus(23, 3));
-        Assert.Equal(3, DbValue("SELECT account_status FROM business_info WHERE business_id=23"));
+        Assert.Equal(3, Site.DbValue("SELECT account_status FROM business_info WHERE business_id=23"));
         Assert.False(m_data.ChangeAccountStatus(99999, 3));
 
         Assert.True(m_data.changeBusinessSource(23, 0));
-        Assert.Equal(0, DbValue("SELECT source_id FROM business_info WHERE business_id=23"));
+        Assert.Equal(0, Site.DbValue("SELECT source_id FROM business_info WHERE business_id=23"));
 
         // Blocked by its reseller, an account loses its users.
         Assert.True(m_data.SetArchiveState(22, (int)ARCHIVE_STATE.BLOCKED_BY_RESELLER));
-        Assert.Equal(2, DbValue("SELECT archive_state FROM business_info WHERE business_id=22"));
+        Assert.Equal(2, Site.DbValue("SELECT archive_state FROM business_info WHERE business_id=22"));
         Assert.Null(m_data.GetBusinessUser("customer22@mail.example"));
-        Assert.Equal(0L, DbValue("SELECT count(*) FROM users WHERE user_id='customer22@mail.example'"));
+        Assert.Equal(0L, Site.DbValue("SELECT count(*) FROM users WHERE user_id='customer22@mail.example'"));
     }
 
     [Fact]

@@ -20,11 +20,6 @@ public class ResellerManagementTests
         m_data = Site.Data;
     }
 
-    static object DbValue(string i_sql)
-    {
-        return Sql.instantCommand(i_sql).Tables[0].Rows[0][0];
-    }
-
     ResellerInfo Reseller19 { get { return (ResellerInfo)m_data.GetBusinessInfo(19); } }
 
     [Fact]
@@ -33,27 +28,27 @@ public class ResellerManagementTests
         Assert.Equal(-1, m_data.addPrivilege(Reseller, "wrong", "editors", "<Groups/>"));
         Assert.Equal(-1, m_data.addPrivilege("customer33@mail.example", "c33-pw", "editors", "<Groups/>"));
         int privilegeId = m_data.addPrivilege(Reseller, Password, "editors", "<Groups/>");
-        Assert.Equal("editors", DbValue("SELECT privilege_name FROM privileges WHERE reseller_id=19 AND privilege_id=" + privilegeId));
+        Assert.Equal("editors", Site.DbValue("SELECT privilege_name FROM privileges WHERE reseller_id=19 AND privilege_id=" + privilegeId));
 
         m_data.updatePrivilege(Reseller, Password, privilegeId, "designers", "<Groups><Group name=\"Screens\" visible=\"0\"/></Groups>");
         Assert.Equal("designers", Reseller19.getPrivilegeInfo(privilegeId).privilegeName);
-        Assert.Equal("designers", DbValue("SELECT privilege_name FROM privileges WHERE privilege_id=" + privilegeId));
+        Assert.Equal("designers", Site.DbValue("SELECT privilege_name FROM privileges WHERE privilege_id=" + privilegeId));
 
         Assert.False(m_data.UpdateUserPrivilege(Reseller, "wrong", "customer33@mail.example", privilegeId, 3));
         Assert.True(m_data.UpdateUserPrivilege(Reseller, Password, "customer33@mail.example", privilegeId, 3));
         Assert.Equal(3, m_data.GetBusinessUser("customer33@mail.example").accessMask);
-        Assert.Equal(privilegeId, DbValue("SELECT privilege_id FROM business_users WHERE user_id='customer33@mail.example'"));
+        Assert.Equal(privilegeId, Site.DbValue("SELECT privilege_id FROM business_users WHERE user_id='customer33@mail.example'"));
 
         m_data.setPrivilegeAsDefault(Reseller, Password, privilegeId);
         Assert.Equal(privilegeId, Reseller19.defaultPrivilegeId);
-        Assert.Equal(privilegeId, DbValue("SELECT default_privilege_id FROM resellers WHERE business_id=19"));
+        Assert.Equal(privilegeId, Site.DbValue("SELECT default_privilege_id FROM resellers WHERE business_id=19"));
         m_data.setPrivilegeAsDefault(Reseller, Password, 19);
 
         // Its users fall back to the reseller's default privilege.
         m_data.deletePrivilege(Reseller, Password, privilegeId);
         Assert.Equal("19", Reseller19.getPrivilegeInfo(privilegeId).toXml(new XmlDocument()).GetAttribute("id"));
         Assert.Equal(19, m_data.GetBusinessUser("customer33@mail.example").privilegeId);
-        Assert.Equal(0L, DbValue("SELECT count(*) FROM privileges WHERE privilege_id=" + privilegeId));
+        Assert.Equal(0L, Site.DbValue("SELECT count(*) FROM privileges WHERE privilege_id=" + privilegeId));
     }
 
     [Fact]
@@ -61,13 +56,13 @@ public class ResellerManagementTests
     {
         Assert.False(m_data.InstallApp(Reseller, "wrong", 101));
         Assert.True(m_data.InstallApp(Reseller, Password, 101));
-        Assert.Equal(true, DbValue("SELECT installed FROM reseller_apps WHERE business_id=19 AND app_id=101"));
+        Assert.Equal(true, Site.DbValue("SELECT installed FROM reseller_apps WHERE business_id=19 AND app_id=101"));
         Assert.NotNull(Reseller19.toXml(new XmlDocument()).SelectSingleNode("InstalledApps/App[@id='101' and @installed='1']"));
 
         Assert.True(m_data.UninstallApp(Reseller, Password, 101));
         Assert.True(m_data.UninstallApp(Reseller, Password, 100));
-        Assert.Equal(false, DbValue("SELECT installed FROM reseller_apps WHERE business_id=19 AND app_id=101"));
-        Assert.Equal(false, DbValue("SELECT installed FROM reseller_apps WHERE business_id=19 AND app_id=100"));
+        Assert.Equal(false, Site.DbValue("SELECT installed FROM reseller_apps WHERE business_id=19 AND app_id=101"));
+        Assert.Equal(false, Site.DbValue("SELECT installed FROM reseller_apps WHERE business_id=19 AND app_id=100"));
         Assert.NotNull(Reseller19.toXml(new XmlDocument()).SelectSingleNode("InstalledApps/App[@id='100' and @installed='0']"));
     }
 
@@ -80,8 +75,8 @@ public class ResellerManagementTests
         XmlElement info = Reseller19.getInfo(new XmlDocument());
         Assert.Equal("Nineteen Labs", info.GetAttribute("name"));
         Assert.Equal("19", ((XmlElement)info.SelectSingleNode("WhiteLabel/Studio/Application/Logo")).GetAttribute("tooltip"));
-        Assert.Equal("Nineteen Labs", DbValue("SELECT business_name FROM business_info WHERE business_id=19"));
-        Assert.Equal("<Studio><Application><Logo tooltip=\"19\" /></Application></Studio>", DbValue("SELECT custom_studio FROM resellers WHERE business_id=19"));
+        Assert.Equal("Nineteen Labs", Site.DbValue("SELECT business_name FROM business_info WHERE business_id=19"));
+        Assert.Equal("<Studio><Application><Logo tooltip=\"19\" /></Application></Studio>", Site.DbValue("SELECT custom_studio FROM resellers WHERE business_id=19"));
     }
 
     [Fact]
@@ -98,13 +93,13 @@ public class ResellerManagementTests
         Assert.Null(siblings.SelectSingleNode("Source/Business[@id='35']"));
 
         Assert.True(m_data.updateAccount(Reseller, Password, 34, "Renamed ThirtyFour", 50, false));
-        Assert.Equal(50, DbValue("SELECT max_monitors FROM customers WHERE business_id=34"));
-        Assert.Equal(false, DbValue("SELECT allow_sharing FROM customers WHERE business_id=34"));
+        Assert.Equal(50, Site.DbValue("SELECT max_monitors FROM customers WHERE business_id=34"));
+        Assert.Equal(false, Site.DbValue("SELECT allow_sharing FROM customers WHERE business_id=34"));
         Assert.Equal("Renamed ThirtyFour", m_data.GetBusinessInfo(34).BusinessName);
 
         Assert.True(m_data.associateAccount(Reseller, Password, "customer36@mail.example", "c36-pw"));
         Assert.Equal(19, m_data.GetBusinessInfo(36).resellerId);
-        Assert.Equal(19, DbValue("SELECT privilege_id FROM business_users WHERE user_id='customer36@mail.example'"));
+        Assert.Equal(19, Site.DbValue("SELECT privilege_id FROM business_users WHERE user_id='customer36@mail.example'"));
         Assert.False(m_data.associateAccount(Reseller, Password, "customer36@mail.example", "c36-pw"));
 
         Assert.True(m_data.isValidToken(33, "111111"));
@@ -122,7 +117,7 @@ public class ResellerManagementTests
         Assert.Contains("SaveTemplateAs TEMPLATE_PHRASE_PLACEHOLDER,copy19@mail.example,copy-pw,VelveTra_BusinessesA,2\n", File.ReadAllText(Path.Combine(Site.Root, "host/run/business-server.log")));
         Assert.True(m_data.RemoveBusinessId(copy.BusinessId));
         Assert.Null(m_data.GetBusinessInfo(copy.BusinessId));
-        Assert.Equal(0L, DbValue("SELECT count(*) FROM users WHERE user_id='copy19@mail.example'"));
+        Assert.Equal(0L, Site.DbValue("SELECT count(*) FROM users WHERE user_id='copy19@mail.example'"));
         Assert.Contains("DeleteAccount DELETE_ACCOUNT_PHRASE_PLACEHOLDER,VelveTra_BusinessesA," + copy.BusinessId + "\n", File.ReadAllText(Path.Combine(Site.Root, "host/run/business-server.log")));
     }
 
@@ -137,8 +132,8 @@ public class ResellerManagementTests
 
         Assert.False(m_data.renameUser("service-admin", "wrong", "staff19b@mail.example", "staff19c@mail.example"));
         Assert.True(m_data.renameUser("service-admin", "service-password", "staff19b@mail.example", "staff19c@mail.example"));
-        Assert.Equal(1L, DbValue("SELECT count(*) FROM business_users WHERE user_id='staff19c@mail.example' AND business_id=19"));
-        Assert.Equal(0L, DbValue("SELECT count(*) FROM users WHERE user_id LIKE 'staff19_@mail.example' AND user_id<>'staff19c@mail.example'"));
+        Assert.Equal(1L, Site.DbValue("SELECT count(*) FROM business_users WHERE user_id='staff19c@mail.example' AND business_id=19"));
+        Assert.Equal(0L, Site.DbValue("SELECT count(*) FROM users WHERE user_id LIKE 'staff19_@mail.example' AND user_id<>'staff19c@mail.example'"));
     }
 
     [Fact]

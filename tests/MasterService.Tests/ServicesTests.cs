@@ -15,11 +15,6 @@ public class ServicesTests
         Site.Enter();
     }
 
-    static object DbValue(string i_sql)
-    {
-        return Sql.instantCommand(i_sql).Tables[0].Rows[0][0];
-    }
-
     [Fact]
     public void Templates()
     {
@@ -68,18 +63,18 @@ public class ServicesTests
         LocalizationService service = new LocalizationService();
         Assert.False(service.SaveResource(Site.Encrypt("fr_FR", "studio", "welcome", "Salut", "wrong")));
         Assert.True(service.SaveResource(Site.Encrypt("fr_FR", "studio", "welcome", "Salut", "fr-password")));
-        Assert.Equal("Salut", DbValue("SELECT string_text FROM localization_strings WHERE local_id=11 AND string_key='welcome'"));
+        Assert.Equal("Salut", Site.DbValue("SELECT string_text FROM localization_strings WHERE local_id=11 AND string_key='welcome'"));
         Assert.Equal(1, Site.Data.GetResourceBundle("fr_FR", "studio").getStringRevision("welcome").revision);
 
         // The client sends the bundle, the key and en_US's password.
         Assert.True(service.AddStringKey(Site.Encrypt("player", "stop", "local-password")));
-        Assert.Equal(2L, DbValue("SELECT count(*) FROM localization_strings WHERE string_key='stop'"));
+        Assert.Equal(2L, Site.DbValue("SELECT count(*) FROM localization_strings WHERE string_key='stop'"));
         Assert.Equal("", Site.Data.GetResourceBundle("fr_FR", "player").getStringRevision("stop").text);
         Assert.False(service.AddStringKey(Site.Encrypt("player", "stop", "local-password")));
 
         Assert.False(service.DeleteStringKey(Site.Encrypt("stop", "fr-password")));
         Assert.True(service.DeleteStringKey(Site.Encrypt("stop", "local-password")));
-        Assert.Equal(0L, DbValue("SELECT count(*) FROM localization_strings WHERE string_key='stop'"));
+        Assert.Equal(0L, Site.DbValue("SELECT count(*) FROM localization_strings WHERE string_key='stop'"));
         Assert.Null(Site.Data.GetResourceBundle("en_US", "player").getStringRevision("stop"));
 
         Assert.False(service.ResetResourceBundles(Site.Encrypt("wrong")));

@@ -44,6 +44,14 @@ public static class Site
     public static CryptoManager Crypto { get { return (CryptoManager)Application["cryptoManager"]; } }
 
     /// <summary>
+    /// The first value that a query of the database answers.
+    /// </summary>
+    public static object DbValue(string i_sql)
+    {
+        return Sql.instantCommand(i_sql).Tables[0].Rows[0][0];
+    }
+
+    /// <summary>
     /// What the client sends as i_encryptedData: a fresh token, a result key, then the fields.
     /// </summary>
     public static string Encrypt(params object[] i_fields)
