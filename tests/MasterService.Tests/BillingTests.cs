@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Xml;
@@ -25,6 +26,15 @@ public class BillingTests
         PayService payService = new PayService();
         payService.Url = "https://billing.example/PayService.asmx";
         return payService.getPayerRecurring(PayUser, PayPassword, i_payerId);
+    }
+
+    /// <summary>
+    /// The test's own call to the stand-in: only this makes a payment.
+    /// </summary>
+    static void Pay(int i_payerId)
+    {
+        using (WebClient client = new WebClient())
+            client.DownloadString("http://127.0.0.1:8080/PayService/PayService.asmx/setPaymentStatus?i_payerId=" + i_payerId + "&i_paymentStatus=1");
     }
 
     [Fact]
@@ -63,6 +73,21 @@ public class BillingTests
     }
 
     [Fact]
+    public void UpdatingAResellersBillingMakesItPaidOnlyWhenThePayServiceSaysSo()
+    {
+        int resellerId = m_data.CreateResellerAccount("Billed Reseller", "billed.reseller@mail.example", "br-pw", false, 1);
+        Assert.Equal(-1, m_data.UpdateResellerAccount("billed.reseller@mail.example", "wrong", 1, "4111111111111111", 12, 2030, "123", 1));
+        Assert.Equal(-2, m_data.UpdateResellerAccount("customer20@mail.example", "c20-pw", 1, "4111111111111111", 12, 2030, "123", 1));
+        Assert.Equal(-3, m_data.UpdateResellerAccount("billed.reseller@mail.example", "br-pw", 1, "4111111111111111", 12, 2030, "123", 1));
+        Assert.Equal((int)ACCOUNT_STATUS.UNVERIFY, m_data.GetBusinessInfo(resellerId).AccountStatus);
+
+        Pay(m_data.GetBusinessInfo(resellerId).payerId);
+        Assert.Equal(0, m_data.UpdateResellerAccount("billed.reseller@mail.example", "br-pw", 1, "4111111111111111", 12, 2030, "123", 1));
+        Assert.Equal((int)ACCOUNT_STATUS.BLOCKING, m_data.GetBusinessInfo(resellerId).AccountStatus);
+        Assert.Equal(4, Site.DbValue("SELECT account_status FROM business_info WHERE business_id=" + resellerId));
+    }
+
+    [Fact]
     public void CheckoutPagesRedirectWithTheTokenAndMakeTheProfile()
     {
         HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Site.Url + "CreateResellerRecurring.aspx?resellerId=12");
@@ -82,33 +107,26 @@ public class BillingTests
     [Fact]
     public void StatusSyncFollowsThePayService()
     {
-        PayService payService = new PayService();
-        payService.Url = "https://billing.example/PayService.asmx";
         int paid = m_data.CreateResellerAccount("Paid Reseller", "paid.reseller@mail.example", "pr-pw", false, 1);
         int unpaid = m_data.CreateResellerAccount("Unpaid Reseller", "unpaid.reseller@mail.example", "ur-pw", false, 1);
         m_data.ChangeAccountStatus(unpaid, (int)ACCOUNT_STATUS.BLOCKING);
-        // The test's own call to the stand-in: only this makes a payment.
-        using (WebClient client = new WebClient())
-            client.DownloadString("http://127.0.0.1:8080/PayService/PayService.asmx/setPaymentStatus?i_payerId=" + m_data.GetBusinessInfo(paid).payerId + "&i_paymentStatus=1");
+        Pay(m_data.GetBusinessInfo(paid).payerId);
 
         new Thread(DataConnection.run) { IsBackground = true }.Start(m_data);
-        // The first cycle runs a minute after the thread starts.
-        Assert.True(Wait.Until(() => m_data.GetBusinessInfo(paid).AccountStatus == (int)ACCOUNT_STATUS.BLOCKING, 150));
-        Assert.True(Wait.Until(() => m_data.GetBusinessInfo(16).AccountStatus == (int)ACCOUNT_STATUS.ACTIVE, 30));
-
+        // The first cycle runs a minute after the thread starts; a cycle writes the database first.
         int[] blocked = { paid, 13, 14 }, active = { unpaid, 15, 16 };
+        Func<int, ResellerInfo> reseller = id => (ResellerInfo)m_data.GetBusinessInfo(id);
+        Assert.True(Wait.Until(() => blocked.All(id => reseller(id).AccountStatus == (int)ACCOUNT_STATUS.BLOCKING && reseller(id).useWhiteLabel)
+            && active.All(id => reseller(id).AccountStatus == (int)ACCOUNT_STATUS.ACTIVE && !reseller(id).useWhiteLabel), 150));
         foreach (int id in blocked)
         {
-            Assert.Equal((int)ACCOUNT_STATUS.BLOCKING, m_data.GetBusinessInfo(id).AccountStatus);
             Assert.Equal(4, Site.DbValue("SELECT account_status FROM business_info WHERE business_id=" + id));
-            Assert.True(((ResellerInfo)m_data.GetBusinessInfo(id)).useWhiteLabel);
             Assert.Equal(true, Site.DbValue("SELECT use_white_label FROM resellers WHERE business_id=" + id));
         }
         foreach (int id in active)
         {
-            Assert.Equal((int)ACCOUNT_STATUS.ACTIVE, m_data.GetBusinessInfo(id).AccountStatus);
             Assert.Equal(2, Site.DbValue("SELECT account_status FROM business_info WHERE business_id=" + id));
-            Assert.False(((ResellerInfo)m_data.GetBusinessInfo(id)).useWhiteLabel);
+            Assert.Equal(false, Site.DbValue("SELECT use_white_label FROM resellers WHERE business_id=" + id));
         }
     }
 }
