@@ -1151,7 +1151,7 @@ namespace MasterService
 					businessInfo.SourceId = templateInfo.SourceId;
 
 					// set customer info
-					strSQL = String.Format("UPDATE customers SET from_template_id={0}, studio_lite={1}, studio_type={2}, creatd_by={3} WHERE business_id={4}", i_templateBusinessId, i_studioType == 1, i_studioType, userInfo.BusinessId);
+					strSQL = String.Format("UPDATE customers SET from_template_id={0}, studio_lite={1}, studio_type={2}, creatd_by={3} WHERE business_id={4}", i_templateBusinessId, i_studioType == 1, i_studioType, i_resellerId, userInfo.BusinessId);
                     Sql.instantCommand(strSQL);
 
 					(businessInfo as CustomerInfo).FromTemplateId = i_templateBusinessId;

@@ -94,6 +94,18 @@ public class AccountTests
     }
 
     [Fact]
+    public void UnverifiedAccountSignedUpAgainTakesTheNewTemplate()
+    {
+        int businessId = m_data.CreateCustomerAccount(0, "Again Shop", "again@mail.example", "again-pw", 2, -1, 0,
+            null, null, null, null, null, null, null, null, null, null);
+        Assert.Equal(businessId, m_data.CreateCustomerAccount(0, "Again Shop", "again@mail.example", "new-pw", 26, -1, 1,
+            null, null, null, null, null, null, null, null, null, null));
+        Assert.Equal(26, Site.DbValue("SELECT from_template_id FROM customers WHERE business_id=" + businessId));
+        Assert.Equal(1, Site.DbValue("SELECT studio_type FROM customers WHERE business_id=" + businessId));
+        Assert.Equal(2, Site.MailsTo("again@mail.example").Count(mail => mail.Contains("CreateNewAccount.aspx?params=")));
+    }
+
+    [Fact]
     public void CustomerAccountOfAResellerIsVerifiedAtOnceAndTheResellerMailed()
     {
         int businessId = m_data.CreateCustomerAccount(0, "Reseller's Shop", "shop10@mail.example", "shop-pw", 2, 10, 0,
