@@ -1,6 +1,6 @@
 <%@ WebService Language="C#" Class="DataBaseService" %>
 // Stand-in for a business server's DataBaseService, served by the same host at the Sources Website
-// domain of the dongle stand-in's data (127.0.0.1:8081). It hands out tokens it keeps, reads each request
+// domain of the dongle stand-in's data (127.0.0.1, port 80). It hands out tokens it keeps, reads each request
 // through the master service's CryptoManager (its bin is the site's), answers success, and writes what
 // was asked to business-server.log in the host's working folder (host/run/).
 using System;

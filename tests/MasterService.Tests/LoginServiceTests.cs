@@ -39,7 +39,7 @@ public class LoginServiceTests
         ResellerInfo reseller = (ResellerInfo)m_data.GetBusinessInfo(info.resellerId);
         Assert.Equal("1", ((XmlElement)reseller.getInfo(m_doc).SelectSingleNode("WhiteLabel")).GetAttribute("enabled"));
         Assert.Equal("privilege", reseller.getPrivilegeInfo(reseller.defaultPrivilegeId).toXml(m_doc).GetAttribute("name"));
-        Assert.Equal("127.0.0.1:8081", m_data.GetSourceInfo(info.SourceId).toXml(m_doc).GetAttribute("businessDomain"));
+        Assert.Equal("127.0.0.1", m_data.GetSourceInfo(info.SourceId).toXml(m_doc).GetAttribute("businessDomain"));
 
         App[] supported = m_data.getApps().Values.Cast<App>().Where(app => app.isSupported("5.0")).ToArray();
         XmlElement player = Assert.Single(supported).toXml(m_doc);

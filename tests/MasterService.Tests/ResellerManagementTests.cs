@@ -84,7 +84,7 @@ public class ResellerManagementTests
     {
         XmlDocument customers = new XmlDocument();
         customers.LoadXml(m_data.GetCustomers(19));
-        Assert.Equal("127.0.0.1:8081", ((XmlElement)customers.SelectSingleNode("/Businesses/BusinessInfo[@businessId='33']")).GetAttribute("domain"));
+        Assert.Equal("127.0.0.1", ((XmlElement)customers.SelectSingleNode("/Businesses/BusinessInfo[@businessId='33']")).GetAttribute("domain"));
         Assert.Equal(3, customers.DocumentElement.ChildNodes.Count);
 
         // Siblings: the reseller's other customers that allow sharing.
@@ -141,7 +141,7 @@ public class ResellerManagementTests
     {
         Assert.Equal("\"en_US\":\"en\", \"fr_FR\":\"fr\"", m_data.GetLocalListJson());
         Assert.False(m_data.sendEvent("customer35@mail.example", "wrong", "played", "1"));
-        // The business server's https event endpoint is not rebuilt here.
-        Assert.Throws<WebException>(() => m_data.sendEvent("customer35@mail.example", "c35-pw", "played", "1"));
+        Assert.True(m_data.sendEvent("customer35@mail.example", "c35-pw", "played", "1"));
+        Assert.Contains("sendEvent 35,played,1\n", File.ReadAllText(Path.Combine(Site.Root, "host/run/business-server.log")));
     }
 }
