@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Xml;
 using MasterService;
 using Xunit;
