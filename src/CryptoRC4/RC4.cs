@@ -39,7 +39,7 @@ namespace CryptoRC4
     {
       ArrayList chars = new ArrayList();
 
-      for (int i = (hex.Substring(0, 2) == "0x")? 2: 0; i < hex.Length; i += 2)
+      for (int i = hex.StartsWith("0x")? 2: 0; i < hex.Length; i += 2)
       {
         string strHex = hex.Substring(i, 2);
         
@@ -67,26 +67,29 @@ namespace CryptoRC4
     {
       ArrayList chars = new ArrayList();
 
-      for (int i = 0; i < str.Length; i++)
-        chars.Add((byte)(str[i]));
+      foreach (byte b in System.Text.Encoding.UTF8.GetBytes(str))
+        chars.Add(b);
       
       return chars;
     }
 
     static private string charsToStr(ArrayList chars)
     {
-      string s = "";
+      byte[] bytes = new byte[chars.Count];
 
       for (int i = 0; i < chars.Count; i++)
-        s += ((char)(byte)(int)(chars[i])).ToString();      
+        bytes[i] = (byte)(int)(chars[i]);
 
-      return s;
+      return System.Text.Encoding.UTF8.GetString(bytes);
     }
 
     // The logic is obfuscated a bit by the fact that it works on both 
     // encryption and decryption at the same time.
     static private ArrayList calculate(ArrayList plaintxt, ArrayList psw)
     {
+      // One key schedule at a time: sbox and mykey are shared by every request.
+      lock (sbox)
+      {
       initialize(psw);
 
       int keystreambyte;
@@ -113,6 +116,7 @@ namespace CryptoRC4
       } // for
 
       return chars;
+      }
     } // calculate
 
     static private void initialize(ArrayList pwd)

@@ -114,17 +114,24 @@ namespace MasterService
                         ""validate"": ""false"",
                         ""asText"": ""true""
                         }}",
-                        m_password, i_to, i_subject, i_body);
+                        json(m_password), json(i_to), json(i_subject), json(i_body));
 
                     string encodedString = string.Format("{{\"password\": \"{0}\",\"from\": \"sender@mail.example\",\"to\": \"{1}\",\"subject\": \"{2}\",\"content\": \"{3}\"}}",
-                        m_password, i_to, i_subject, i_body);
+                        json(m_password), json(i_to), json(i_subject), json(i_body));
 
                     post("serverSender", encodedString);
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Log.Error("Email.send", e);
             }
+        }
+
+        // A value as the text of a JSON string: quotes, backslashes and line ends escaped.
+        private static string json(string i_value)
+        {
+            return System.Web.HttpUtility.JavaScriptStringEncode(i_value);
         }
 
         private static string post(string urlArgs, string body)
@@ -155,7 +162,7 @@ namespace MasterService
             }
             catch (Exception e)
             {
-                Console.WriteLine("Error: " + e.Message);
+                Log.Error("Email.post", e);
             }
 
             return null;

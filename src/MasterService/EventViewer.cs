@@ -45,9 +45,16 @@ namespace MasterService
 
             if (sourceEventExists)
             {
-                EventLog.CreateEventSource(
-                    eventSource,
-                    m_logName);
+                // Without the right to create it, or when another request just did, the write below goes on.
+                try
+                {
+                    EventLog.CreateEventSource(
+                        eventSource,
+                        m_logName);
+                }
+                catch (Exception)
+                {
+                }
             }
 
             try

@@ -29,6 +29,7 @@ namespace MasterService
                 for (int i = 0; i < bundleArray.Length; ++i)
                 {
                     ResourceBundle bundle = ((DataConnection)Application["dataConnection"]).GetResourceBundle(i_local, bundleArray[i]);
+                    if (bundle == null) continue;
                     XmlElement bundleElement = bundle.getXmlString(doc);
                     bundleElement.SetAttribute("local", i_local);
                     element.AppendChild(bundleElement);
@@ -40,7 +41,7 @@ namespace MasterService
                 m_eventViewer.logException(e);
             }
 
-            return element.OuterXml;
+            return element?.OuterXml;
         }
 
         [WebMethod]
@@ -57,6 +58,7 @@ namespace MasterService
                 {
                     bundleName = bundleArray[i];
                     ResourceBundle bundle = ((DataConnection)Application["dataConnection"]).GetResourceBundle(i_local, bundleArray[i]);
+                    if (bundle == null) continue;
                     XmlElement bundleElement = bundle.getXmlString(doc);
                     bundleElement.SetAttribute("local", i_local);
                     element.AppendChild(bundleElement);
@@ -128,7 +130,7 @@ namespace MasterService
             {
                 m_eventViewer.logException(e);
             }
-            return element.OuterXml;
+            return element?.OuterXml;
         }
         //-------------------------------------------------------------------------
         [WebMethod]
@@ -144,7 +146,7 @@ namespace MasterService
             {
                 m_eventViewer.logException(e);
             }
-            return element.OuterXml;
+            return element?.OuterXml;
         }
         //-------------------------------------------------------------------------
         [WebMethod]
@@ -186,7 +188,7 @@ namespace MasterService
                 m_eventViewer.logException(e);
             }
 
-            return true;
+            return false;
         }
 
         //-------------------------------------------------------------------------

@@ -22,6 +22,7 @@ namespace MasterService
         private static int _suppressedCount = 0;
         private static DateTime _lastErrorTime = DateTime.MinValue;
         private static readonly object _rateLimitLock = new object();
+        private static readonly object _writeLock = new object();
         private const int RateLimitSeconds = 30;
 
         // Cleanup throttle — only run once per day
@@ -35,12 +36,14 @@ namespace MasterService
         {
             if (_env == null)
             {
-                _env = System.Configuration.ConfigurationManager.AppSettings["Environment"] ?? "dev";
-                _threadDir = @"C:\log\" + _env + @"\MasterService\thread";
-                _errorsDir = @"C:\log\" + _env + @"\MasterService\errors";
+                // _env is set last: another thread that sees it set finds the folders set too.
+                string env = System.Configuration.ConfigurationManager.AppSettings["Environment"] ?? "dev";
+                _threadDir = @"C:\log\" + env + @"\MasterService\thread";
+                _errorsDir = @"C:\log\" + env + @"\MasterService\errors";
 
                 if (!Directory.Exists(_threadDir)) Directory.CreateDirectory(_threadDir);
                 if (!Directory.Exists(_errorsDir)) Directory.CreateDirectory(_errorsDir);
+                _env = env;
             }
         }
 
@@ -107,7 +110,9 @@ namespace MasterService
                 string timeNow = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 string logFile = dir + @"\" + datePart + ".txt";
 
-                File.AppendAllText(logFile, "[" + timeNow + "] " + text + Environment.NewLine);
+                // One write at a time: the file can't be opened for appending twice at once.
+                lock (_writeLock)
+                    File.AppendAllText(logFile, "[" + timeNow + "] " + text + Environment.NewLine);
 
                 // Runs after every write, but the throttle inside CleanupOldFiles lets it work
                 // only once every 24 hours.

@@ -22,6 +22,23 @@ public class CryptoTests
         RC4Engine wrongKey = new RC4Engine { CryptedText = rc4.CryptedText, EncryptionKey = "another key" };
         wrongKey.Decrypt();
         Assert.NotEqual("42,someone@mail.example", wrongKey.InClearText);
+
+        // Beyond one byte a char is kept whole.
+        RC4Engine wide = new RC4Engine { InClearText = "42,\u05d3\u05df@mail.example", EncryptionKey = "RC4_KEY_PLACEHOLDER" };
+        wide.Encrypt();
+        RC4Engine wideBack = new RC4Engine { CryptedText = wide.CryptedText, EncryptionKey = "RC4_KEY_PLACEHOLDER" };
+        wideBack.Decrypt();
+        Assert.Equal("42,\u05d3\u05df@mail.example", wideBack.InClearText);
+    }
+
+    [Fact]
+    public void Rc4GivesEachOfManyRequestsAtOnceItsOwnResult()
+    {
+        CryptoManager crypto = new CryptoManager();
+        string[] results = new string[64];
+        System.Threading.Tasks.Parallel.For(0, results.Length, i => results[i] = crypto.encryptResult(new string('v', 2000) + i, "key" + i));
+        for (int i = 0; i < results.Length; i++)
+            Assert.Equal(crypto.encryptResult(new string('v', 2000) + i, "key" + i), results[i]);
     }
 
     [Fact]

@@ -57,6 +57,16 @@ public class RulesTests
     }
 
     [Fact]
+    public void LogKeepsEveryLineWrittenAtTheSameMoment()
+    {
+        Directory.CreateDirectory("C:/log/dev/MasterService/thread");
+        string message = "concurrent log test " + Guid.NewGuid();
+        Parallel.For(0, 200, i => Log.Info(message));
+        string file = @"C:\log\" + (System.Configuration.ConfigurationManager.AppSettings["Environment"] ?? "dev") + @"\MasterService\thread\" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt";
+        Assert.Equal(200, File.ReadAllText(file).Split(new[] { message }, StringSplitOptions.None).Length - 1);
+    }
+
+    [Fact]
     public void LogCleanupKeepsTheNewestTenFilesOfBothFolders()
     {
         Log.Info("log cleanup test");

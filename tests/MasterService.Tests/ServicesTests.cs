@@ -38,6 +38,10 @@ public class ServicesTests
         bundles.LoadXml(service.GetResourceBundles("en_US", "studio,player"));
         Assert.Equal("Good bye", ((XmlElement)bundles.SelectSingleNode("//ResourceBundle[@name='studio']/String[@key='goodbye']")).GetAttribute("text"));
         Assert.Equal("en_US", ((XmlElement)bundles.SelectSingleNode("//ResourceBundle[@name='player']")).GetAttribute("local"));
+        // A bundle that isn't there is left out; the ones after it still come.
+        bundles.LoadXml(service.GetResourceBundles("en_US", "none,player"));
+        Assert.NotNull(bundles.SelectSingleNode("//ResourceBundle[@name='player']"));
+        Assert.NotNull(service.GetResourceBundles2("en_US", "none,player").SelectSingleNode("*[@name='player']"));
         Assert.Equal("1", ((XmlElement)service.GetResourceBundles2("en_US", "studio").SelectSingleNode("*/String[@key='goodbye']")).GetAttribute("revision"));
 
         var json = new JavaScriptSerializer().Deserialize<Dictionary<string, Dictionary<string, string>>>(service.GetResourceBundlesJson("en_US", "studio,player,none"));
@@ -48,6 +52,8 @@ public class ServicesTests
         all.LoadXml(service.GetAllResourceBundles("fr_FR"));
         Assert.Equal("Welcome", ((XmlElement)all.SelectSingleNode("/LocalList/Local[@name='en_US']/ResourceBundle/String[@key='welcome']")).GetAttribute("text"));
         Assert.Equal("Au revoir", ((XmlElement)all.SelectSingleNode("/LocalList/Local[@name='fr_FR']/ResourceBundle/String[@key='goodbye']")).GetAttribute("text"));
+
+        Assert.Null(service.GetAllResourceBundles("xx_XX"));
 
         XmlDocument history = new XmlDocument();
         history.LoadXml(service.GetResourceHistory("en_US", "studio", "goodbye"));
@@ -71,6 +77,7 @@ public class ServicesTests
         Assert.Equal(2L, Site.DbValue("SELECT count(*) FROM localization_strings WHERE string_key='stop'"));
         Assert.Equal("", Site.Data.GetResourceBundle("fr_FR", "player").getStringRevision("stop").text);
         Assert.False(service.AddStringKey(Site.Encrypt("player", "stop", "local-password")));
+        Assert.False(service.AddStringKey(Site.Encrypt("no-such-bundle", "other", "local-password")));
 
         Assert.False(service.DeleteStringKey(Site.Encrypt("stop", "fr-password")));
         Assert.True(service.DeleteStringKey(Site.Encrypt("stop", "local-password")));
