@@ -18,12 +18,15 @@ public partial class CreateResellerRecurring : System.Web.UI.Page
     // Get the admin user info for the PayPal webService
     Microsoft.Win32.RegistryKey localKey1 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE");
     Microsoft.Win32.RegistryKey localKey2 = localKey1.OpenSubKey("VelveTra");
-    Microsoft.Win32.RegistryKey localKey3 = localKey2.OpenSubKey("PritaRio");
+    Microsoft.Win32.RegistryKey localKey3 = localKey2?.OpenSubKey("PritaRio");
+    localKey2?.Close();
+    localKey1.Close();
 
     if (localKey3 != null)
     {
       payAdminUser = (string)localKey3.GetValue("adminUser");
       payAdminPassword = (string)localKey3.GetValue("adminPassword");
+      localKey3.Close();
     }
     else
     {

@@ -74,6 +74,10 @@ public partial class ResourceUpload : System.Web.UI.Page
       if (!System.IO.Path.GetFullPath(filePath).StartsWith(fullResellerDir, StringComparison.OrdinalIgnoreCase))
         return;
 
+      // Only the resource types that GetResType knows are stored.
+      if (GetResType(System.IO.Path.GetExtension(fileName).TrimStart('.').ToLowerInvariant()) == eResType.kUnknown)
+        return;
+
       // Check if file already exists, then remove it and overwrite with new.
       try
       {

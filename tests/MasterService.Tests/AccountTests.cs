@@ -176,18 +176,21 @@ public class AccountTests
     public void ResourceUploadSavesThePostedFileInTheResellersFolder()
     {
         string folder = Path.Combine((string)Site.Application["masterResourceDir"], "Resellers/10");
-        Upload(Site.Encrypt("reseller@white.example", "white-pw", "logo.png"), "the logo");
-        Assert.Equal("the logo", File.ReadAllText(Path.Combine(folder, "logo.png")));
-        Upload(Site.Encrypt("reseller@white.example", "white-pw", "logo.png"), "a new logo");
-        Assert.Equal("a new logo", File.ReadAllText(Path.Combine(folder, "logo.png")));
+        Upload(Site.Encrypt("reseller@white.example", "white-pw", "logo.swf"), "the logo");
+        Assert.Equal("the logo", File.ReadAllText(Path.Combine(folder, "logo.swf")));
+        Upload(Site.Encrypt("reseller@white.example", "white-pw", "logo.swf"), "a new logo");
+        Assert.Equal("a new logo", File.ReadAllText(Path.Combine(folder, "logo.swf")));
 
-        // Not a reseller, a wrong password, or a name that leaves the folder: nothing is saved.
-        Upload(Site.Encrypt("customer20@mail.example", "c20-pw", "customer.png"), "x");
-        Upload(Site.Encrypt("reseller@white.example", "wrong", "wrong.png"), "x");
-        Upload(Site.Encrypt("reseller@white.example", "white-pw", "../escaped.png"), "x");
+        // Not a reseller, a wrong password, a name that leaves the folder, or a type that isn't a
+        // resource: nothing is saved.
+        Upload(Site.Encrypt("customer20@mail.example", "c20-pw", "customer.swf"), "x");
+        Upload(Site.Encrypt("reseller@white.example", "wrong", "wrong.swf"), "x");
+        Upload(Site.Encrypt("reseller@white.example", "white-pw", "../escaped.swf"), "x");
+        Upload(Site.Encrypt("reseller@white.example", "white-pw", "page.aspx"), "x");
+        Assert.False(File.Exists(Path.Combine(folder, "page.aspx")));
         Assert.False(Directory.Exists(Path.Combine(Path.GetDirectoryName(folder), "20")));
-        Assert.False(File.Exists(Path.Combine(folder, "wrong.png")));
-        Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(folder), "escaped.png")));
+        Assert.False(File.Exists(Path.Combine(folder, "wrong.swf")));
+        Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(folder), "escaped.swf")));
 
         // Over HTTP the host knows no token that this process made: the page fails, and
         // Application_Error logs it.
