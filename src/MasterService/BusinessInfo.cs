@@ -131,8 +131,8 @@ namespace MasterService
                 "\"payerId\":{7}, " +
                 "\"sourceId\":{8}",
                 m_businessId,
-                m_businessName,
-                m_businessDescription,
+                HttpUtility.JavaScriptStringEncode(m_businessName),
+                HttpUtility.JavaScriptStringEncode(m_businessDescription),
                 m_accountStatus,
                 m_archiveState,
                 m_applicationId,
@@ -161,6 +161,7 @@ namespace MasterService
 
         public void appendUsersXml(XmlDocument i_doc, XmlElement i_xmlUsers)
         {
+            lock (m_businessUsers.SyncRoot)
             foreach (DictionaryEntry userInfo in m_businessUsers)
             {
                 BusinessUserInfo businessUserInfo = userInfo.Value as BusinessUserInfo;
@@ -273,7 +274,7 @@ namespace MasterService
             set { m_adNetCustomerToken = value; }
         }
 
-        public virtual String toJson()
+        public override String toJson()
         {
             String lastLogin = "N/A";
             TimeSpan timeSpan = DateTime.Now - m_lastLoginTime;
@@ -541,6 +542,7 @@ namespace MasterService
             XmlElement xmlPrivileges = i_doc.CreateElement("Privileges");
             xmlPrivileges.SetAttribute("defaultPrivilegeId", m_defaultPrivilegeId.ToString());
 
+            lock (m_privilegeList.SyncRoot)
             foreach (DictionaryEntry privilege in m_privilegeList)
             {
                 PrivilegeInfo privilegeInfo = privilege.Value as PrivilegeInfo;
@@ -562,6 +564,7 @@ namespace MasterService
             resultElement.AppendChild(xmlThemes);
 
             XmlElement xmlApps = i_doc.CreateElement("InstalledApps");
+            lock (m_installedAppList.SyncRoot)
             foreach (DictionaryEntry entry in m_installedAppList)
             {
                 XmlElement xmlApp = i_doc.CreateElement("App");
@@ -588,6 +591,7 @@ namespace MasterService
             resultElement.AppendChild(themeInfo.toXml(i_doc));
 
             XmlElement xmlApps = i_doc.CreateElement("InstalledApps");
+            lock (m_installedAppList.SyncRoot)
             foreach (DictionaryEntry entry in m_installedAppList)
             {
                 XmlElement xmlApp = i_doc.CreateElement("App");
@@ -616,8 +620,10 @@ namespace MasterService
             m_maxAmount = Math.Max(m_maxAmount, i_newAmount);
             if ((DateTime.Now - m_beginAmount).TotalDays > 4)
             {
+                double maxAmount = m_maxAmount;
                 m_beginAmount = DateTime.Now;
-                return m_maxAmount;
+                m_maxAmount = 0;
+                return maxAmount;
             }
 
             return i_currentAmount;

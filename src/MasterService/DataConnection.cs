@@ -78,7 +78,7 @@ namespace MasterService
                 m_serviceUser = (string)masterKey.GetValue("adminUser");
                 m_servicePassword = (string)masterKey.GetValue("adminPassword");
             }
-            m_adNetDomain = masterKey.GetValue("adNetDomain") as string;
+            m_adNetDomain = masterKey?.GetValue("adNetDomain") as string;
             if (m_adNetDomain == null)
             {
                 m_adNetDomain = "ads-default.example";
@@ -378,7 +378,7 @@ namespace MasterService
             try
             {
                 System.Net.WebClient client = new System.Net.WebClient();
-                string responseText = client.DownloadString(String.Format("https://ads-network.example/adNetAccount.ashx?command=create&accountLabel={0}", i_accountLabel));
+                string responseText = client.DownloadString(String.Format("https://ads-network.example/adNetAccount.ashx?command=create&accountLabel={0}", Uri.EscapeDataString(i_accountLabel)));
 
                 System.Web.Script.Serialization.JavaScriptSerializer JSON = new System.Web.Script.Serialization.JavaScriptSerializer();
                 Dictionary<string, object> deserializedObject = JSON.Deserialize<Dictionary<string, object>>(responseText);
@@ -1065,10 +1065,10 @@ namespace MasterService
 					BusinessInfo templateInfo = m_businessInfo[template.BusinessId] as BusinessInfo;
                     int studioType = ((CustomerInfo)templateInfo).studioType;
 					json += String.Format("{{\"businessId\":\"{0}\", \"name\":\"{1}\", \"description\":\"{2}\", \"previewUrl\":\"{3}\", \"lite\":\"{4}\", \"studioType\":\"{5}\"}}", 
-						templateInfo.BusinessId, templateInfo.BusinessName, templateInfo.BusinessDescription, template.PreviewUrl, studioType == 1 ? "1" : "0", studioType);
+						templateInfo.BusinessId, System.Web.HttpUtility.JavaScriptStringEncode(templateInfo.BusinessName), System.Web.HttpUtility.JavaScriptStringEncode(templateInfo.BusinessDescription), template.PreviewUrl, studioType == 1 ? "1" : "0", studioType);
 				}
 			}
-			return String.Format("{{templates:[{0}]}}",json);
+			return String.Format("{{\"templates\":[{0}]}}",json);
 		}
 
 		public string ByteArrayToHexString(byte[] Bytes)
@@ -1185,7 +1185,7 @@ namespace MasterService
 
             string web_token = secureRandom(100000, 999999).ToString();
 
-            addCustomer(businessId, i_businessName, i_sourceId, "", 0, i_resellerId, -1, 0, maxMonitors, maxDataStorage, i_templateBusinessId, i_studioType, web_token, allowSharing, adNetCustomerId, adNetCustomerToken, DateTime.Now);
+            addCustomer(businessId, i_businessName, templateInfo.SourceId, "", 0, i_resellerId, -1, 0, maxMonitors, maxDataStorage, i_templateBusinessId, i_studioType, web_token, allowSharing, adNetCustomerId, adNetCustomerToken, DateTime.Now);
             strSQL = String.Format("INSERT INTO customers (business_id, max_monitors, max_data_storage, from_template_id, studio_lite, studio_type, web_token, adnet_customer_id, adnet_customer_token) VALUES ('{0}', '{1}', '{2}', '{3}', {4}, {5}, '{6}', {7}, '{8}')",
                 businessId, maxMonitors, maxDataStorage, i_templateBusinessId, i_studioType == 1, i_studioType, web_token, adNetCustomerId, sqlText(adNetCustomerToken));
 			Sql.instantCommand(strSQL);
@@ -1326,6 +1326,9 @@ namespace MasterService
 			
 			BusinessUserInfo adminUserInfo = m_businessUsers[i_adminUserName.ToLower()] as BusinessUserInfo;
 			BusinessUserInfo selectedUserInfo = m_businessUsers[i_selectedUserName.ToLower()] as BusinessUserInfo;
+			// Only a user of the admin's own business, or of one of its customers.
+			if (selectedUserInfo == null || (selectedUserInfo.BusinessId != adminUserInfo.BusinessId && GetBusinessInfo(selectedUserInfo.BusinessId).resellerId != adminUserInfo.BusinessId))
+				return false;
 
             string strSQL = String.Format("UPDATE business_users SET privilege_id='{0}', access_mask='{1}' WHERE user_id='{2}'", i_privilegeId, i_accessMask, sqlText(i_selectedUserName));
             Sql.instantCommand(strSQL);
@@ -1992,7 +1995,7 @@ namespace MasterService
 				return;
 
 			ResellerInfo resellerInfo = GetBusinessFromUser(i_resellerUserName) as ResellerInfo;
-			if (resellerInfo == null)
+			if (resellerInfo == null || resellerInfo.getPrivilegeInfo(i_privilegeId)?.privilegeId != i_privilegeId)
 				return;
 			
 			string strSQL = String.Format("DELETE FROM privileges WHERE privilege_id='{0}'",i_privilegeId);
@@ -2021,7 +2024,7 @@ namespace MasterService
 				return;
 
 			ResellerInfo resellerInfo = GetBusinessFromUser(i_resellerUserName) as ResellerInfo;
-			if (resellerInfo == null)
+			if (resellerInfo == null || resellerInfo.getPrivilegeInfo(i_privilegeId)?.privilegeId != i_privilegeId)
 				return;
 			
             string strSQL = String.Format("UPDATE privileges SET privilege_name='{0}', privilege_data='{1}' WHERE privilege_id='{2}'", sqlText(i_privilegeName), sqlText(i_privilegeData), i_privilegeId);
@@ -2183,7 +2186,7 @@ namespace MasterService
 				return false;
 
 			CustomerInfo customerInfo = GetBusinessInfo(i_businessId) as CustomerInfo;
-			if (customerInfo == null)
+			if (customerInfo == null || customerInfo.resellerId != resellerInfo.BusinessId)
 				return false;
 
 			if (customerInfo.BusinessName != i_businessName)
@@ -2221,6 +2224,7 @@ namespace MasterService
 				return null;
 
 			Hashtable sourceElement = new Hashtable();
+			lock (m_businessInfo.SyncRoot)
 			foreach(System.Collections.DictionaryEntry pair in m_businessInfo)
 			{
 				BusinessInfo info = pair.Value as BusinessInfo;

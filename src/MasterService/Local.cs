@@ -9,6 +9,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Xml;
 using System.Collections;
+using Npgsql;
 
 namespace MasterService
 {
@@ -88,6 +89,28 @@ namespace MasterService
                 query = string.Format(@"UPDATE localization_strings SET string_text='{0}', modified_date={1}
                 WHERE local_id={2} AND bundle_id={3} AND string_key='{4}'",
                 escapeSql(i_stringText), DateTime.Now.Ticks.ToString(), m_id, bundleId, escapeSql(i_stringKey));
+            }
+            else
+            {
+                // A key that the bundle doesn't hold yet gets its first row, revision 0.
+                NpgsqlConnection connection = Sql.openConnection();
+                try
+                {
+                    NpgsqlCommand insert = new NpgsqlCommand(@"INSERT INTO localization_strings (resource_bundle_string_id, string_key, string_revision, string_text, modified_date, local_id, bundle_id)
+                    VALUES (nextval('last_resource_bundle_string_id'), @key, @revision, @text, @date, @local, @bundle) RETURNING resource_bundle_string_id", connection);
+                    insert.Parameters.AddWithValue("key", i_stringKey);
+                    insert.Parameters.AddWithValue("revision", revision);
+                    insert.Parameters.AddWithValue("text", i_stringText);
+                    insert.Parameters.AddWithValue("date", DateTime.Now.Ticks);
+                    insert.Parameters.AddWithValue("local", m_id);
+                    insert.Parameters.AddWithValue("bundle", bundleId);
+                    bundle.add((int)insert.ExecuteScalar(), i_stringKey, revision, i_stringText);
+                }
+                finally
+                {
+                    Sql.closeConnection(connection);
+                }
+                return true;
             }
 
             Sql.instantCommand(query);

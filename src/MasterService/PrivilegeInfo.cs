@@ -57,6 +57,7 @@ namespace MasterService
             m_privilegeData = i_privilegeData;
         }
         //-----------------------------------------------------------
+        public int privilegeId { get { return m_privilegeId; } }
         public string privilegeName { get { return m_privilageName; } set { m_privilageName = value; } }
         public string privilegeData { get { return m_privilegeData; } set { m_privilegeData = value; } }
         //-----------------------------------------------------------

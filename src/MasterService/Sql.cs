@@ -104,8 +104,14 @@ namespace MasterService
         /// </summary>
         public void commit()
         {
-            m_transaction.Commit();
-            m_connection.Close();
+            try
+            {
+                m_transaction.Commit();
+            }
+            finally
+            {
+                m_connection.Close();
+            }
             m_connection = null;
             m_transaction = null;
         }
@@ -128,7 +134,7 @@ namespace MasterService
                 if (_consecutiveFailures >= CircuitBreakerThreshold && DateTime.Now >= _circuitOpenUntil)
                 {
                     // The cooldown has passed, so one attempt goes ahead. Success closes the
-                    // breaker and failure adds to the count.
+                    // breaker and failure adds to the count and starts another cooldown.
                     Log.Info($"DB Circuit breaker: cooldown expired, attempting reconnection (was open since {_circuitOpenedAt:HH:mm:ss}, blocked {_circuitBreakerBlocks:N0} requests)");
                 }
             }
@@ -181,6 +187,7 @@ namespace MasterService
                 // Failures are recorded and the caller gets null; the exception does not travel
                 // further up.
                 Interlocked.Increment(ref _failedConnections);
+                Interlocked.Add(ref _totalConnectionTimeMs, l_stopwatch.ElapsedMilliseconds);
 
                 lock (_circuitLock)
                 {
@@ -188,7 +195,8 @@ namespace MasterService
                     _lastErrorMessage = ex.Message;
 
                     // Open circuit breaker after consecutive failures
-                    if (_consecutiveFailures == CircuitBreakerThreshold)
+                    // Also when the one try after a cooldown fails: the breaker opens for another cooldown.
+                    if (_consecutiveFailures >= CircuitBreakerThreshold)
                     {
                         _circuitOpenUntil = DateTime.Now.AddSeconds(CircuitBreakerCooldownSeconds);
                         _circuitOpenedAt = DateTime.Now;

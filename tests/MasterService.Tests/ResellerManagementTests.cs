@@ -35,6 +35,13 @@ public class ResellerManagementTests
 
         Assert.False(m_data.UpdateUserPrivilege(Reseller, "wrong", "customer33@mail.example", privilegeId, 3));
         Assert.True(m_data.UpdateUserPrivilege(Reseller, Password, "customer33@mail.example", privilegeId, 3));
+        // Users of another reseller's customers, and that reseller's privileges, are not its own.
+        Assert.False(m_data.UpdateUserPrivilege(Reseller, Password, "customer20@mail.example", privilegeId, 3));
+        Assert.Equal(10, m_data.GetBusinessUser("customer20@mail.example").privilegeId);
+        m_data.updatePrivilege(Reseller, Password, 10, "taken", "<Groups/>");
+        m_data.deletePrivilege(Reseller, Password, 10);
+        Assert.Equal("privilege", Site.DbValue("SELECT privilege_name FROM privileges WHERE privilege_id=10"));
+        Assert.Equal("privilege", Reseller19.getPrivilegeInfo(19).privilegeName);
         Assert.Equal(3, m_data.GetBusinessUser("customer33@mail.example").accessMask);
         Assert.Equal(privilegeId, Site.DbValue("SELECT privilege_id FROM business_users WHERE user_id='customer33@mail.example'"));
 
@@ -95,6 +102,15 @@ public class ResellerManagementTests
         Assert.Equal(50, Site.DbValue("SELECT max_monitors FROM customers WHERE business_id=34"));
         Assert.Equal(false, Site.DbValue("SELECT allow_sharing FROM customers WHERE business_id=34"));
         Assert.Equal("Renamed ThirtyFour", m_data.GetBusinessInfo(34).BusinessName);
+        Assert.False(m_data.updateAccount(Reseller, Password, 20, "Taken", 50, false));
+        Assert.Equal("Customer Twenty", m_data.GetBusinessInfo(20).BusinessName);
+
+        // A customer's JSON, through a BusinessInfo, with its own fields and a name that needs escaping.
+        m_data.updateAccount(Reseller, Password, 34, "The \"34\" shop\\", 50, false);
+        var json = (System.Collections.Generic.Dictionary<string, object>)new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject("{" + m_data.GetBusinessInfo(34).toJson() + "}");
+        var customerJson = (System.Collections.Generic.Dictionary<string, object>)json["businessInfo"];
+        Assert.Equal("The \"34\" shop\\", customerJson["name"]);
+        Assert.Equal(50, customerJson["maxMonitors"]);
 
         Assert.True(m_data.associateAccount(Reseller, Password, "customer36@mail.example", "c36-pw"));
         Assert.Equal(19, m_data.GetBusinessInfo(36).resellerId);

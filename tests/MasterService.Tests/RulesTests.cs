@@ -117,4 +117,29 @@ public class RulesTests
         Sql.closeConnection(open.Result);
         Assert.Matches(@"Max: [0-9]+ms", Sql.GetConnectionStats());
     }
+
+    [Fact]
+    public void SqlBreakerOpensAgainWhenTheTryAfterItsCooldownFails()
+    {
+        Site.Enter();
+        FieldInfo port = typeof(Sql).GetField("m_postgresPort", BindingFlags.Static | BindingFlags.NonPublic);
+        FieldInfo failures = typeof(Sql).GetField("_consecutiveFailures", BindingFlags.Static | BindingFlags.NonPublic);
+        FieldInfo openUntil = typeof(Sql).GetField("_circuitOpenUntil", BindingFlags.Static | BindingFlags.NonPublic);
+        object savedPort = port.GetValue(null);
+        try
+        {
+            // The breaker is open and its cooldown is over; the database can't be reached.
+            port.SetValue(null, 1);
+            failures.SetValue(null, 5);
+            openUntil.SetValue(null, DateTime.Now.AddSeconds(-1));
+            Assert.Null(Sql.openConnection());
+            Assert.True((DateTime)openUntil.GetValue(null) > DateTime.Now);
+        }
+        finally
+        {
+            port.SetValue(null, savedPort);
+            failures.SetValue(null, 0);
+            openUntil.SetValue(null, DateTime.MinValue);
+        }
+    }
 }

@@ -71,6 +71,10 @@ public class ServicesTests
         Assert.True(service.SaveResource(Site.Encrypt("fr_FR", "studio", "welcome", "Salut", "fr-password")));
         Assert.Equal("Salut", Site.DbValue("SELECT string_text FROM localization_strings WHERE local_id=11 AND string_key='welcome'"));
         Assert.Equal(1, Site.Data.GetResourceBundle("fr_FR", "studio").getStringRevision("welcome").revision);
+        // A key that the local doesn't hold yet is stored.
+        Assert.True(service.SaveResource(Site.Encrypt("fr_FR", "player", "play", "Jouer", "fr-password")));
+        Assert.Equal("Jouer", Site.DbValue("SELECT string_text FROM localization_strings WHERE local_id=11 AND string_key='play'"));
+        Assert.Equal("Jouer", Site.Data.GetResourceBundle("fr_FR", "player").getStringRevision("play").text);
 
         // The client sends the bundle, the key and en_US's password.
         Assert.True(service.AddStringKey(Site.Encrypt("player", "stop", "local-password")));
