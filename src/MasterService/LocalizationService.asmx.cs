@@ -41,7 +41,7 @@ namespace MasterService
                 m_eventViewer.logException(e);
             }
 
-            return element?.OuterXml;
+            return element.OuterXml;
         }
 
         [WebMethod]
