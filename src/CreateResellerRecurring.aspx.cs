@@ -16,17 +16,17 @@ public partial class CreateResellerRecurring : System.Web.UI.Page
     string payAdminUser, payAdminPassword;
 
     // Get the admin user info for the PayPal webService
-    Microsoft.Win32.RegistryKey localKey1 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE");
-    Microsoft.Win32.RegistryKey localKey2 = localKey1.OpenSubKey("VelveTra");
-    Microsoft.Win32.RegistryKey localKey3 = localKey2?.OpenSubKey("PritaRio");
-    localKey2?.Close();
-    localKey1.Close();
+    Microsoft.Win32.RegistryKey softwareKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE");
+    Microsoft.Win32.RegistryKey velveTraKey = softwareKey.OpenSubKey("VelveTra");
+    Microsoft.Win32.RegistryKey pritaRioKey = velveTraKey?.OpenSubKey("PritaRio");
+    velveTraKey?.Close();
+    softwareKey.Close();
 
-    if (localKey3 != null)
+    if (pritaRioKey != null)
     {
-      payAdminUser = (string)localKey3.GetValue("adminUser");
-      payAdminPassword = (string)localKey3.GetValue("adminPassword");
-      localKey3.Close();
+      payAdminUser = (string)pritaRioKey.GetValue("adminUser");
+      payAdminPassword = (string)pritaRioKey.GetValue("adminPassword");
+      pritaRioKey.Close();
     }
     else
     {
@@ -34,13 +34,13 @@ public partial class CreateResellerRecurring : System.Web.UI.Page
       return;
     }
 
-    MasterService.PritaRio.PayService m_payService = new MasterService.PritaRio.PayService();
-    m_payService.Url = "https://pay.vendor.example/PayService.asmx";    
+    MasterService.PritaRio.PayService payService = new MasterService.PritaRio.PayService();
+    payService.Url = "https://pay.vendor.example/PayService.asmx";    
 
     // call paypal with the Success page parameter
     string success_page = String.Format("https://portal.vendor.example/WebService/CreateResellerRecurringSuccess.aspx?resellerId={0}", resellerId);
     string desc = String.Format("ResellerId {0}", resellerId);    
-    string token = m_payService.setExpressCheckout( payAdminUser, payAdminPassword, 99, success_page, "http://www.cnn.com", true, desc );    
+    string token = payService.setExpressCheckout( payAdminUser, payAdminPassword, 99, success_page, "http://www.cnn.com", true, desc );    
     
     // redirect to paypal site
     this.Response.Redirect(String.Format("https://www.paypal.com/webscr&cmd=_express-checkout&token={0}", token));    

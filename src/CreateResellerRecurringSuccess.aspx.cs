@@ -20,17 +20,17 @@ public partial class CreateResellerRecurringSuccess : System.Web.UI.Page
     string payAdminUser, payAdminPassword;
 
     // Get the admin user info for the PayPal webService
-    Microsoft.Win32.RegistryKey localKey1 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE");
-    Microsoft.Win32.RegistryKey localKey2 = localKey1.OpenSubKey("VelveTra");
-    Microsoft.Win32.RegistryKey localKey3 = localKey2?.OpenSubKey("PritaRio");
-    localKey2?.Close();
-    localKey1.Close();
+    Microsoft.Win32.RegistryKey softwareKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE");
+    Microsoft.Win32.RegistryKey velveTraKey = softwareKey.OpenSubKey("VelveTra");
+    Microsoft.Win32.RegistryKey pritaRioKey = velveTraKey?.OpenSubKey("PritaRio");
+    velveTraKey?.Close();
+    softwareKey.Close();
 
-    if (localKey3 != null)
+    if (pritaRioKey != null)
     {
-      payAdminUser = (string)localKey3.GetValue("adminUser");
-      payAdminPassword = (string)localKey3.GetValue("adminPassword");
-      localKey3.Close();
+      payAdminUser = (string)pritaRioKey.GetValue("adminUser");
+      payAdminPassword = (string)pritaRioKey.GetValue("adminPassword");
+      pritaRioKey.Close();
     }
     else
     {
@@ -38,13 +38,13 @@ public partial class CreateResellerRecurringSuccess : System.Web.UI.Page
       return;
     }
 
-    MasterService.PritaRio.PayService m_payService = new MasterService.PritaRio.PayService();
-    m_payService.Url = "https://pay.vendor.example/PayService.asmx";
+    MasterService.PritaRio.PayService payService = new MasterService.PritaRio.PayService();
+    payService.Url = "https://pay.vendor.example/PayService.asmx";
 
     string token = Request["token"];
 
     // now that the user has approved the paypal charges, call web service to create the recurring profile
     String description = String.Format("ResellerId {0}", resellerId);
-    string profileID = m_payService.createPaypalRecurringProfile(payAdminUser, payAdminPassword, token, DateTime.Now, 99, description, info.payerId);
+    string profileID = payService.createPaypalRecurringProfile(payAdminUser, payAdminPassword, token, DateTime.Now, 99, description, info.payerId);
   }
 }

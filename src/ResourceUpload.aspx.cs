@@ -32,7 +32,7 @@ public partial class ResourceUpload : System.Web.UI.Page
     if (encryptedData == null || encryptedData == "")
       return;
 
-    // Decrpy the Data    
+    // Decrypt the data    
     string[] decryptedData = ((MasterService.CryptoManager)this.Application["cryptoManager"]).rsaDecrypt(encryptedData);
 
     string  userName = decryptedData[1];
@@ -42,7 +42,7 @@ public partial class ResourceUpload : System.Web.UI.Page
     if (userName == null || userPassword == null)
       return;
 
-    // Check the the Rs and the password are valid.
+    // Check that the user and the password are valid.
     MasterService.DataConnection dataConnection = this.Application["dataConnection"] as MasterService.DataConnection;
 
     bool isPasswordValid = ((MasterService.DataConnection)this.Application["dataConnection"]).IsValidBusinessPassword(userName, userPassword);
@@ -95,11 +95,11 @@ public partial class ResourceUpload : System.Web.UI.Page
     }
   }
 
-  eResType GetResType(string i_extention)
+  eResType GetResType(string i_extension)
   {
     eResType resType = eResType.kUnknown;
 
-    switch (i_extention)
+    switch (i_extension)
     {
       case "bmp" :
         resType = ResourceUpload.eResType.kBmp;
@@ -120,5 +120,5 @@ public partial class ResourceUpload : System.Web.UI.Page
 
     return resType;
 
-  } // eResType GetResType(i_extention)
+  } // eResType GetResType(i_extension)
 }

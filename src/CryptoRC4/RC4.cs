@@ -17,20 +17,20 @@ namespace CryptoRC4
 
     static public string decrypt(string src, string key)
     {        
-      ArrayList srcShars = hexToChars(src);
+      ArrayList srcChars = hexToChars(src);
       ArrayList keyChars = strToChars(key);
 
-      ArrayList decryptedChars = calculate(srcShars, keyChars);
+      ArrayList decryptedChars = calculate(srcChars, keyChars);
 
       return charsToStr(decryptedChars);
     }
 
     static public string encrypt(string src, string key)
     {
-      ArrayList srcShars = strToChars(src);
+      ArrayList srcChars = strToChars(src);
       ArrayList keyChars = strToChars(key);
 
-      ArrayList encryptedChars = calculate(srcShars, keyChars);
+      ArrayList encryptedChars = calculate(srcChars, keyChars);
 
       return charsToHex(encryptedChars);
     }

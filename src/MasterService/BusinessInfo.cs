@@ -352,7 +352,7 @@ namespace MasterService
     }
     #endregion
 
-    #region ReselleInfo
+    #region ResellerInfo
     public class ResellerInfo : BusinessInfo
     {
         protected long m_providerId;
@@ -503,9 +503,9 @@ namespace MasterService
             set { m_useWhiteLabel = value; }
         }
 
-        public void setApp(int i_addId, bool i_installed)
+        public void setApp(int i_appId, bool i_installed)
         {
-            m_installedAppList[i_addId] = i_installed;
+            m_installedAppList[i_appId] = i_installed;
         }
 
 
@@ -641,10 +641,10 @@ namespace MasterService
             m_maxAmount = Math.Max(m_maxAmount, newAmount);
             if ((DateTime.Now - m_beginAmount).TotalDays > 4)
             {
-                double returnThis = m_maxAmount;
+                double maxAmount = m_maxAmount;
                 m_beginAmount = DateTime.Now;
                 m_maxAmount = 0;
-                return returnThis;
+                return maxAmount;
             }
 
             return currentAmount;

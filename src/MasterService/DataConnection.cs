@@ -19,7 +19,7 @@ namespace MasterService
 		private Hashtable m_asyncBusinessInfo;
 		private Hashtable m_asyncBusinessUsers;
 		private Hashtable m_asyncApps;
-		private Hashtable m_asyncmResellerTemplates;
+		private Hashtable m_asyncResellerTemplates;
 		private Hashtable m_asyncLocals;
 		private Hashtable m_asyncThemes;
 		private Hashtable m_asyncWeathers;
@@ -64,15 +64,15 @@ namespace MasterService
             m_providerId = uniKey.providerId;
 
             RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE");
-            RegistryKey VelveTraKey = key.OpenSubKey("VelveTra");
+            RegistryKey velveTraKey = key.OpenSubKey("VelveTra");
 
-            RegistryKey pritaRioKey = VelveTraKey.OpenSubKey("PritaRio");
+            RegistryKey pritaRioKey = velveTraKey.OpenSubKey("PritaRio");
             if (pritaRioKey != null)
             {
                 m_payUser = (string)pritaRioKey.GetValue("adminUser");
                 m_payPassword = (string)pritaRioKey.GetValue("adminPassword");
             }
-            RegistryKey masterKey = VelveTraKey.OpenSubKey("Master");
+            RegistryKey masterKey = velveTraKey.OpenSubKey("Master");
             if (masterKey != null)
             {
                 m_serviceUser = (string)masterKey.GetValue("adminUser");
@@ -92,8 +92,8 @@ namespace MasterService
 			m_businessUsers = Hashtable.Synchronized(m_asyncBusinessUsers);
 			m_asyncApps = new Hashtable();
 			m_apps = Hashtable.Synchronized(m_asyncApps);
-			m_asyncmResellerTemplates = new Hashtable();
-			m_resellerTemplates = Hashtable.Synchronized(m_asyncmResellerTemplates);
+			m_asyncResellerTemplates = new Hashtable();
+			m_resellerTemplates = Hashtable.Synchronized(m_asyncResellerTemplates);
 			m_asyncLocals = new Hashtable();
 			m_locals = Hashtable.Synchronized(m_asyncLocals);
             m_asyncThemes = new Hashtable();
@@ -991,17 +991,17 @@ namespace MasterService
             return true;
         }
 
-		public bool ChangeBusinessName(string i_userName, string i_password, string i_newBusnessName)
+		public bool ChangeBusinessName(string i_userName, string i_password, string i_newBusinessName)
 		{
 			if (!IsValidBusinessPassword(i_userName, i_password))
 				return false;
 			BusinessUserInfo userInfo = m_businessUsers[i_userName.ToLower()] as BusinessUserInfo; 
 
-            string strSQL = String.Format("UPDATE business_info SET business_name='{0}' WHERE business_id='{1}'", sqlText(i_newBusnessName), userInfo.BusinessId); 
+            string strSQL = String.Format("UPDATE business_info SET business_name='{0}' WHERE business_id='{1}'", sqlText(i_newBusinessName), userInfo.BusinessId); 
             DataSet ds = Sql.instantCommand(strSQL);
 
 			BusinessInfo businessInfo = m_businessInfo[userInfo.BusinessId] as BusinessInfo;
-            businessInfo.BusinessName = i_newBusnessName;
+            businessInfo.BusinessName = i_newBusinessName;
 			return true;
 		}
 	
@@ -1117,7 +1117,7 @@ namespace MasterService
 			return i_minValue + (int)(value % (uint)(i_maxValue - i_minValue));
 		}
 		
-        public int CreateCustomerAccount(int i_sourceId, string i_businessName, string i_userName, string i_userPassword, int i_templateBusinessId, int i_resellerId, int i_studioType, string i_firstName, string i_lastName, string i_contactEmail, string i_workPhone, string i_cellPhone, string i_address, string i_city, string i_state, string i_contry, string i_zipcode)
+        public int CreateCustomerAccount(int i_sourceId, string i_businessName, string i_userName, string i_userPassword, int i_templateBusinessId, int i_resellerId, int i_studioType, string i_firstName, string i_lastName, string i_contactEmail, string i_workPhone, string i_cellPhone, string i_address, string i_city, string i_state, string i_country, string i_zipcode)
 		{
 			int businessId = -1;
 
@@ -1203,7 +1203,7 @@ namespace MasterService
 				strSQL = String.Format(@"INSERT INTO business_contact_info 
                     (business_id, contact_first_name, contact_last_name, contact_email, contact_address, contact_city, contact_state, contact_contry, zip_code, contact_work_phone, contact_cell_phone) 
                     VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{10}')",
-					businessId, sqlText(i_firstName), sqlText(i_lastName), sqlText(i_contactEmail), sqlText(i_address), sqlText(i_city), sqlText(i_state), sqlText(i_contry), sqlText(i_zipcode), sqlText(i_workPhone), sqlText(i_cellPhone));
+					businessId, sqlText(i_firstName), sqlText(i_lastName), sqlText(i_contactEmail), sqlText(i_address), sqlText(i_city), sqlText(i_state), sqlText(i_country), sqlText(i_zipcode), sqlText(i_workPhone), sqlText(i_cellPhone));
 				Sql.instantCommand(strSQL);
 			}
 
@@ -1217,7 +1217,7 @@ namespace MasterService
             
             if (i_resellerId > 1)
             {
-                sendResellerEmail(businessId, i_userName, i_resellerId, i_firstName, i_lastName, i_contactEmail, i_address, i_city, i_state, i_contry, i_zipcode, i_workPhone, i_cellPhone);
+                sendResellerEmail(businessId, i_userName, i_resellerId, i_firstName, i_lastName, i_contactEmail, i_address, i_city, i_state, i_country, i_zipcode, i_workPhone, i_cellPhone);
             }
 
 			return businessId;
@@ -1343,8 +1343,8 @@ namespace MasterService
         {
             int businessId = -1;
 
-            BusinessUserInfo mBusinessUserInfo = m_businessUsers[i_userName.ToLower()] as BusinessUserInfo;
-            if (mBusinessUserInfo != null)
+            BusinessUserInfo businessUserInfo = m_businessUsers[i_userName.ToLower()] as BusinessUserInfo;
+            if (businessUserInfo != null)
             {
                 return -1;
             }
@@ -1452,10 +1452,10 @@ namespace MasterService
                 payService.updatePayerBilling(m_payUser, m_payPassword, resellerInfo.payerId, "", "", "", "", "", "", "", "", "", "", email, i_cardType, i_cardNumber, i_securityCode, i_expirationMonth, i_expirationYear, null, null);
 
                 System.Threading.Thread.Sleep(5000);
-                System.Xml.XmlElement xtmp = (System.Xml.XmlElement)payService.getPayerRecurring(m_payUser, m_payPassword, resellerInfo.payerId);
-                if (xtmp.Attributes["paymentStatus"] != null)
+                System.Xml.XmlElement payerRecurring = (System.Xml.XmlElement)payService.getPayerRecurring(m_payUser, m_payPassword, resellerInfo.payerId);
+                if (payerRecurring.Attributes["paymentStatus"] != null)
                 {
-                    int paymentStatus = Convert.ToInt32(xtmp.Attributes["paymentStatus"].Value);
+                    int paymentStatus = Convert.ToInt32(payerRecurring.Attributes["paymentStatus"].Value);
                     if (paymentStatus == 1)
                     {
                         resellerInfo.AccountStatus = 4;
@@ -1482,10 +1482,10 @@ namespace MasterService
 			payService.Url = "https://billing.example/PayService.asmx";
 			payService.updatePayerBilling(m_payUser, m_payPassword, resellerInfo.payerId, "", "", "", "", "", "", "", "", "", "", "", i_cardType, i_cardNumber, i_securityCode, i_expirationMonth, i_expirationYear, null, null);
 			System.Threading.Thread.Sleep(5000);
-			System.Xml.XmlElement xtmp = (System.Xml.XmlElement)payService.getPayerRecurring(m_payUser, m_payPassword, resellerInfo.payerId);
-			if (xtmp.Attributes["paymentStatus"] != null)
+			System.Xml.XmlElement payerRecurring = (System.Xml.XmlElement)payService.getPayerRecurring(m_payUser, m_payPassword, resellerInfo.payerId);
+			if (payerRecurring.Attributes["paymentStatus"] != null)
 			{
-				int paymentStatus = Convert.ToInt32(xtmp.Attributes["paymentStatus"].Value);
+				int paymentStatus = Convert.ToInt32(payerRecurring.Attributes["paymentStatus"].Value);
 				if (paymentStatus == 1)
 				{
 					resellerInfo.AccountStatus = 4;
@@ -1517,7 +1517,7 @@ namespace MasterService
 			}
         }
 
-		private void sendResellerEmail(int i_customerId, string i_customerEmail, int i_resellerId, string i_firstName, string i_lastName, string i_contactEmail, string i_address, string i_city, string i_state, string i_contry, string i_zipcode, string i_workPhone, string i_cellPhone)
+		private void sendResellerEmail(int i_customerId, string i_customerEmail, int i_resellerId, string i_firstName, string i_lastName, string i_contactEmail, string i_address, string i_city, string i_state, string i_country, string i_zipcode, string i_workPhone, string i_cellPhone)
 		{
 			try
 			{
@@ -1554,7 +1554,7 @@ namespace MasterService
 					"Cell phone: {13}\r\n" +
 					"\r\n" +
 					"Best regards,\r\n" +
-					"VelveTra.com" ,reseller.BusinessName, customer.BusinessName, i_customerEmail, i_customerId, i_firstName, i_lastName, i_contactEmail, i_address, i_city, i_state, i_contry, i_zipcode, i_workPhone, i_cellPhone);
+					"VelveTra.com" ,reseller.BusinessName, customer.BusinessName, i_customerEmail, i_customerId, i_firstName, i_lastName, i_contactEmail, i_address, i_city, i_state, i_country, i_zipcode, i_workPhone, i_cellPhone);
                 EventViewer eventViewer = System.Web.HttpContext.Current.Application["eventViewer"] as EventViewer;
                 eventViewer.log("to: " + resellerEmail + "\n" + text, (int)WARNING_LEVEL.INF_DETAILED);
 				Email.send(Email.notificationEmail, resellerEmail, "Signage reseller create new account.", text);
@@ -2256,7 +2256,7 @@ namespace MasterService
         {
             Watchdog.Start(30, 15, 90.0);
             System.Threading.Thread.Sleep(60000);
-            DataConnection mda = (DataConnection)i_param;
+            DataConnection dataConnection = (DataConnection)i_param;
             int cycle = 0;
             while (true)
             {
@@ -2280,10 +2280,10 @@ namespace MasterService
                     payService.Url = "https://billing.example/PayService.asmx";
                     Diagnostics.Trace("[PAYSERVICE] Calling getRecurringsStatus...");
                     DateTime payStart = DateTime.Now;
-                    System.Xml.XmlElement xtmp = payService.getRecurringsStatus(mda.m_payUser, mda.m_payPassword);
+                    System.Xml.XmlElement recurringsStatus = payService.getRecurringsStatus(dataConnection.m_payUser, dataConnection.m_payPassword);
                     double payDuration = (DateTime.Now - payStart).TotalSeconds;
-                    Diagnostics.Trace(String.Format("[PAYSERVICE] Completed in {0:F1}s, got {1} recurrings", payDuration, xtmp.ChildNodes.Count));
-                    foreach (System.Xml.XmlElement xpayer in xtmp.ChildNodes)
+                    Diagnostics.Trace(String.Format("[PAYSERVICE] Completed in {0:F1}s, got {1} recurrings", payDuration, recurringsStatus.ChildNodes.Count));
+                    foreach (System.Xml.XmlElement xpayer in recurringsStatus.ChildNodes)
                     {
                         int payerId = Convert.ToInt32(xpayer.GetAttribute("payerId"));
                         int recurringId = Convert.ToInt32(xpayer.GetAttribute("recurringId"));
@@ -2314,7 +2314,7 @@ namespace MasterService
                         {
                             continue;
                         }
-                        BusinessInfo binfo = mda.GetBusinessInfo(businessId);
+                        BusinessInfo binfo = dataConnection.GetBusinessInfo(businessId);
                         if (binfo == null)
                         {
                             continue;

@@ -22,8 +22,8 @@ namespace MasterService
         public static void init()
         {
             Microsoft.Win32.RegistryKey softwareKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE");
-            Microsoft.Win32.RegistryKey milSoftKey = softwareKey.OpenSubKey("VelveTra");
-            Microsoft.Win32.RegistryKey emailKey = milSoftKey.OpenSubKey("Emails");
+            Microsoft.Win32.RegistryKey velveTraKey = softwareKey.OpenSubKey("VelveTra");
+            Microsoft.Win32.RegistryKey emailKey = velveTraKey.OpenSubKey("Emails");
 
             m_ignoreEmailVerification = emailKey.GetValue("ignoreEmailVerification") != null && (int)emailKey.GetValue("ignoreEmailVerification") == 1;
             m_notificationEmail = emailKey.GetValue("notificationEmail") as string;

@@ -33,17 +33,17 @@ namespace MasterService
             }
 
             string eventSource = m_logName + "_L" + i_logLevel.ToString();
-            bool sourceEventExists = false;
+            bool sourceMissing = false;
             try
             {
-                if (!EventLog.SourceExists(eventSource)) sourceEventExists = true;
+                if (!EventLog.SourceExists(eventSource)) sourceMissing = true;
             }
             catch (Exception)
             {
-                sourceEventExists = true;
+                sourceMissing = true;
             }
 
-            if (sourceEventExists)
+            if (sourceMissing)
             {
                 // Without the right to create it, or when another request just did, the write below goes on.
                 try

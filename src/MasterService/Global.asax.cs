@@ -22,11 +22,11 @@ namespace MasterService
             RegistryKey HKLMSoftware = Registry.LocalMachine.OpenSubKey("SOFTWARE");
             // OpenSubKey returns null for a missing key, so a missing SOFTWARE, VelveTra or Master
             // key throws here, before any logging is set up.
-            var privKey = HKLMSoftware.OpenSubKey("VelveTra");
-            var KeyFacebook = privKey.OpenSubKey("Master");
-            Application["masterDir"] = (string) KeyFacebook.GetValue("masterDir");
-            Application["masterResourceDir"] = (string) KeyFacebook.GetValue("masterResourceDir");
-            String facebookToken = privKey.GetValue("facebookToken") as String;
+            var velveTraKey = HKLMSoftware.OpenSubKey("VelveTra");
+            var masterKey = velveTraKey.OpenSubKey("Master");
+            Application["masterDir"] = (string) masterKey.GetValue("masterDir");
+            Application["masterResourceDir"] = (string) masterKey.GetValue("masterResourceDir");
+            String facebookToken = velveTraKey.GetValue("facebookToken") as String;
             Application["facebookToken"] = facebookToken;
 
             EventViewer eventViewer;

@@ -86,7 +86,7 @@ namespace MasterService
                     ResourceBundle bundle = ((DataConnection)Application["dataConnection"]).GetResourceBundle(i_local, bundleArray[i]);
                     if (bundle != null)
                     {
-                        resourceBundles += string.Format("{0}\"{1}\":\n{{\n{2}\n}}", resourceBundles == "" ? "" : ",\n", bundleArray[i], bundle.getJason());
+                        resourceBundles += string.Format("{0}\"{1}\":\n{{\n{2}\n}}", resourceBundles == "" ? "" : ",\n", bundleArray[i], bundle.getJson());
 
                     }
                 }

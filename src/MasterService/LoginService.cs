@@ -34,7 +34,7 @@ namespace MasterService
             {
             }
         }
-        #region DEPRICATED
+        #region DEPRECATED
         [WebMethod]
         public int GetBusinessId(string i_encryptedData)
         {
@@ -69,7 +69,7 @@ namespace MasterService
         }
         #endregion
 
-        #region DEPRICATED
+        #region DEPRECATED
         [WebMethod]
         public string GetBusinessInfo(int i_businessId)
         {
@@ -406,7 +406,7 @@ namespace MasterService
         }
 
 
-        #region DEPRICATED
+        #region DEPRECATED
         [WebMethod]
         public bool SetArchiveState(string i_encryptedData)
         {
@@ -417,14 +417,14 @@ namespace MasterService
                 string[] result = ((CryptoManager)Application["cryptoManager"]).rsaDecrypt(i_encryptedData);
                 string userName = result[1];
                 string password = result[2];
-                int bucketId = System.Convert.ToInt32(result[3]);
+                int archiveState = System.Convert.ToInt32(result[3]);
             
                 DataConnection dc = (DataConnection)Application["dataConnection"];
 
                 BusinessUserInfo businessUserInfo = dc.getBusinessUserInfo(userName, password);
                 if (businessUserInfo == null) return false;
             
-                dc.SetArchiveState(businessUserInfo.BusinessId, bucketId);
+                dc.SetArchiveState(businessUserInfo.BusinessId, archiveState);
             
                 return true;
             }
@@ -435,7 +435,7 @@ namespace MasterService
             }
         }
         #endregion
-        #region DEPRICATED
+        #region DEPRECATED
         [WebMethod]
         public string LoadWhiteLabel(string i_encryptedData)
         {
@@ -550,7 +550,7 @@ namespace MasterService
             return info;
         }
 
-        #region DEPRICATED
+        #region DEPRECATED
         [WebMethod]
         public string GetSourceInfo(int i_sourceId)
         {

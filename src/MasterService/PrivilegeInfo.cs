@@ -50,22 +50,22 @@ namespace MasterService
       </Group>  
     </Groups>";
         //-----------------------------------------------------------
-        public PrivilegeInfo(int i_privilegeId, string i_privilageName, string i_privilegeData)
+        public PrivilegeInfo(int i_privilegeId, string i_privilegeName, string i_privilegeData)
         {
             m_privilegeId = i_privilegeId;
-            m_privilageName = i_privilageName;
+            m_privilegeName = i_privilegeName;
             m_privilegeData = i_privilegeData;
         }
         //-----------------------------------------------------------
         public int privilegeId { get { return m_privilegeId; } }
-        public string privilegeName { get { return m_privilageName; } set { m_privilageName = value; } }
+        public string privilegeName { get { return m_privilegeName; } set { m_privilegeName = value; } }
         public string privilegeData { get { return m_privilegeData; } set { m_privilegeData = value; } }
         //-----------------------------------------------------------
         public XmlElement toXml(XmlDocument i_doc)
         {
             XmlElement element = i_doc.CreateElement("Privilege");
             element.SetAttribute("id", m_privilegeId.ToString());
-            element.SetAttribute("name", m_privilageName);
+            element.SetAttribute("name", m_privilegeName);
 
             XmlDocumentFragment df = i_doc.CreateDocumentFragment();
             df.InnerXml = m_privilegeData.ToString();
@@ -85,7 +85,7 @@ namespace MasterService
         }
         //-----------------------------------------------------------
         private int m_privilegeId;
-        private string m_privilageName;
+        private string m_privilegeName;
         private string m_privilegeData;
     }//class PrivilegeInfo
 }//namespace MasterService

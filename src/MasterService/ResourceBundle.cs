@@ -63,7 +63,7 @@ namespace MasterService
             return element;
         }
 
-        public string getJason()
+        public string getJson()
         {
             StringBuilder json = new StringBuilder();
             lock (m_strings.SyncRoot)

@@ -76,10 +76,10 @@ namespace MasterService
             // with a null reference. The port value must be stored as a 32-bit integer, or the
             // (int) cast throws.
             RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE");
-            RegistryKey signageKey = key.OpenSubKey("VelveTra");
-            RegistryKey postgressKey = signageKey.OpenSubKey("Postgres");
-            m_postgresPassword = (string)postgressKey.GetValue("password");
-            m_postgresPort = (int)postgressKey.GetValue("port");
+            RegistryKey velveTraKey = key.OpenSubKey("VelveTra");
+            RegistryKey postgresKey = velveTraKey.OpenSubKey("Postgres");
+            m_postgresPassword = (string)postgresKey.GetValue("password");
+            m_postgresPort = (int)postgresKey.GetValue("port");
         }
 
         /// <summary>
