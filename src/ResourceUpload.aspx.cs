@@ -45,13 +45,13 @@ public partial class ResourceUpload : System.Web.UI.Page
     // Check that the user and the password are valid.
     MasterService.DataConnection dataConnection = this.Application["dataConnection"] as MasterService.DataConnection;
 
-    bool isPasswordValid = ((MasterService.DataConnection)this.Application["dataConnection"]).IsValidBusinessPassword(userName, userPassword);
+    bool isPasswordValid = dataConnection.IsValidBusinessPassword(userName, userPassword);
 
     if (!isPasswordValid)
       return;
 
     // Get a reference to the Reseller
-    MasterService.ResellerInfo reseller = ((MasterService.DataConnection)this.Application["dataConnection"]).GetBusinessFromUser(userName) as ResellerInfo;
+    MasterService.ResellerInfo reseller = dataConnection.GetBusinessFromUser(userName) as ResellerInfo;
 
     if (reseller == null)
       return;

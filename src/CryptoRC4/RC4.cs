@@ -108,7 +108,7 @@ namespace CryptoRC4
         sbox[i] = sbox[j];
         sbox[j] = t;
 
-        m = (int)((sbox[i] + sbox[j]) % 256);
+        m = (sbox[i] + sbox[j]) % 256;
         keystreambyte = sbox[m];
         x = ((byte)plaintxt[n]) ^ keystreambyte;
 

@@ -183,7 +183,7 @@ namespace MasterService
                     String strSQL = String.Format("UPDATE business_info SET last_login_time='{0}' WHERE  business_id={1}",
                                                   m_lastLoginTime.ToShortDateString(),
                                                   m_businessId);
-                    DataSet dataSet = Sql.instantCommand(strSQL);
+                    Sql.instantCommand(strSQL);
                 }
                 catch (Exception)
                 {

@@ -219,7 +219,7 @@ namespace MasterService
         public bool changeBusinessSource(int i_businessId, int sourceId)
         {
             string strSQL = String.Format("UPDATE business_info SET source_id={0} WHERE business_id={1}", sourceId, i_businessId);
-            DataSet ds2 = Sql.instantCommand(strSQL);
+            Sql.instantCommand(strSQL);
 
             BusinessInfo businessInfo = GetBusinessInfo(i_businessId);
             businessInfo.SourceId = sourceId;
@@ -316,7 +316,6 @@ namespace MasterService
 				{
 					int adNetCustomerId = row["adnet_customer_id"] is DBNull ? -1 : (int)row["adnet_customer_id"];
 					string adNetCustomerToken = row["adnet_customer_token"] is DBNull ? null : (string)row["adnet_customer_token"];
-					string businessName = row["business_name"] as string;
                     addCustomer(businessId, row["business_name"] as string, (int)row["source_id"], row["business_description"] as string, (int)row["account_status"], resellerId, payerId, archive_state, maxMonitors, maxDataStorage, fromTemplateId, studioType, webToken, allowSharing, adNetCustomerId, adNetCustomerToken, lastLoginTime);
 				}
 				else if (appId == 3)
@@ -349,7 +348,6 @@ namespace MasterService
 
 					int adNetAccountId = row["adnet_account_id"] is DBNull ? -1 : (int)row["adnet_account_id"];
 					string adNetAccountToken = row["adnet_account_token"] is DBNull ? null : (string)row["adnet_account_token"];
-                    string businessName = row["business_name"] as string;
 					addReseller(businessId, row["business_name"] as string, (int)row["source_id"], row["business_description"] as string, (int)row["account_status"], resellerId, payerId, 0, row["custom_studio"] as string, use_white_label, privilege_id, theme_id, adNetAccountId, adNetAccountToken, pricingMethod, lastLoginTime);
 
 					if (privilegeIdIsNull)
@@ -738,7 +736,7 @@ namespace MasterService
                             if (createAdNetAccount(businessInfo.BusinessName, ref adNetAccountId, ref adNetAccountToken))
                             {
                                 string strSQL = String.Format("Update resellers SET adnet_account_id={0}, adnet_account_token='{1}' WHERE business_id={2}", adNetAccountId, sqlText(adNetAccountToken), resellerInfo.BusinessId);
-                                DataSet ds = Sql.instantCommand(strSQL);
+                                Sql.instantCommand(strSQL);
 
                                 resellerInfo.adNetAccountId = adNetAccountId;
                                 resellerInfo.adNetAccountToken = adNetAccountToken;
@@ -758,7 +756,7 @@ namespace MasterService
                                 if (createAdNetCustomer(customerInfo.resellerId, customerInfo.BusinessName, ref adNetCustomerId, ref adNetCustomerToken))
                                 {
                                     string strSQL = String.Format("Update customers SET adnet_customer_id={0}, adnet_customer_token='{1}' WHERE business_id={2}", adNetCustomerId, sqlText(adNetCustomerToken), customerInfo.BusinessId);
-                                    DataSet ds = Sql.instantCommand(strSQL);
+                                    Sql.instantCommand(strSQL);
 
                                     customerInfo.adNetCustomerId = adNetCustomerId;
                                     customerInfo.adNetCustomerToken = adNetCustomerToken;
@@ -778,7 +776,7 @@ namespace MasterService
             BusinessInfo businessInfo = GetBusinessInfo(i_businessId);
 
             string strSQL = String.Format("UPDATE business_info set archive_state={0} WHERE business_id={1}", i_archiveState, i_businessId);
-            DataSet ds2 = Sql.instantCommand(strSQL);
+            Sql.instantCommand(strSQL);
 
             businessInfo.archiveState = i_archiveState;
             if (i_archiveState == (int)MasterService.ARCHIVE_STATE.BLOCKED_BY_RESELLER)
@@ -964,7 +962,7 @@ namespace MasterService
 				Email.send(Email.notificationEmail, i_userName, "QuadeLin: new password created.", text);
 
                 string strSQL = String.Format("UPDATE users SET user_password='{0}' WHERE user_id='{1}'", newPassword, sqlText(i_userName));
-                DataSet ds = Sql.instantCommand(strSQL); 
+                Sql.instantCommand(strSQL); 
 				userInfo.UserPassword = newPassword;
 			} catch {
 				return false;
@@ -975,7 +973,7 @@ namespace MasterService
 		public bool ChangePassword(string i_userName, string i_newPassword)
 		{
             string strSQL = String.Format("UPDATE users SET user_password='{0}' WHERE user_id='{1}'", sqlText(i_newPassword), sqlText(i_userName)); 
-            DataSet ds = Sql.instantCommand(strSQL);
+            Sql.instantCommand(strSQL);
 
 			BusinessUserInfo userInfo = m_businessUsers[i_userName.ToLower()] as BusinessUserInfo; 
 			userInfo.UserPassword = i_newPassword;
@@ -998,7 +996,7 @@ namespace MasterService
 			BusinessUserInfo userInfo = m_businessUsers[i_userName.ToLower()] as BusinessUserInfo; 
 
             string strSQL = String.Format("UPDATE business_info SET business_name='{0}' WHERE business_id='{1}'", sqlText(i_newBusinessName), userInfo.BusinessId); 
-            DataSet ds = Sql.instantCommand(strSQL);
+            Sql.instantCommand(strSQL);
 
 			BusinessInfo businessInfo = m_businessInfo[userInfo.BusinessId] as BusinessInfo;
             businessInfo.BusinessName = i_newBusinessName;
@@ -1174,7 +1172,7 @@ namespace MasterService
             }
             strSQL = String.Format("INSERT INTO business_info (business_id, business_name, source_id, application_id, reseller_id, created_host_address) VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', '{5}')",
 				businessId, sqlText(i_businessName), templateInfo.SourceId, (int)BusinessAccountType.CUSTOMER, i_resellerId, sqlText(createdHostAddress));
-			DataSet ds = Sql.instantCommand(strSQL);
+			Sql.instantCommand(strSQL);
 
 			int maxMonitors = 1000;
 			int maxDataStorage = 25;
@@ -1364,7 +1362,7 @@ namespace MasterService
 
             strSQL1 = String.Format("INSERT INTO business_info (business_id, business_name, source_id, application_id, reseller_id, payer_id) VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', {5})",
                 businessId, sqlText(i_businessName), sourceId, (int)BusinessAccountType.RESELLER, 1, payerId);
-            DataSet ds = Sql.instantCommand(strSQL1); 
+            Sql.instantCommand(strSQL1); 
 
             string custom_studio = "<Studio>\r\n  <Application>\r\n    <Logo tooltip=\"VelveTra.com\" link=\"http://www.velvetra.com\" />\r\n    <Links home=\"http://velvetra.com\" download=\"http://velvetra.com/html/download.html\" contact=\"http://velvetra.com/html/contact.html\"/>\r\n  </Application>\r\n\r\n  <MainMenu>\r\n    <CommandGroup id=\"help\" label=\"Help\" icon=\"helpIcon\">\r\n      <Command id=\"help1\" label=\"Visit site\" href=\"http://velvetra.com\" />\t\r\n      <Command id=\"help2\" label=\"Video Tutorial\" href=\"http://velvetra.com/html/signage_video.html\" />\r\n      <Command id=\"help3\" label=\"Support\" href=\"http://velvetra.com/simplemachinesforum/index.php\" />\r\n      <Command id=\"help4\" label=\"Report a bug\" href=\"http://velvetra.com/simplemachinesforum/index.php?board=3.0\" />\r\n      <Command id=\"about\" label=\"About...\" />\r\n    </CommandGroup>  \r\n  </MainMenu>\r\n\r\n  <Banner embeddedReference=\"1\"/>\r\n  <Twitter show=\"1\" link=\"http://twitter.com/velvetra\"/>\r\n  <Chat show=\"1\" link=\"http://messenger.providesupport.com/messenger/velvetra.html\"/>\r\n</Studio>";
 
@@ -1428,7 +1426,7 @@ namespace MasterService
                 return -5;
 
             resellerInfo = GetBusinessInfo(businessId) as ResellerInfo;
-            ((ResellerInfo)resellerInfo).AccountStatus = (int)ACCOUNT_STATUS.ACTIVE;
+            resellerInfo.AccountStatus = (int)ACCOUNT_STATUS.ACTIVE;
             string strSQL = String.Format("UPDATE business_info SET account_status='2' WHERE business_id={0}", businessId);
             Sql.instantCommand(strSQL);
 
@@ -1452,7 +1450,7 @@ namespace MasterService
                 payService.updatePayerBilling(m_payUser, m_payPassword, resellerInfo.payerId, "", "", "", "", "", "", "", "", "", "", email, i_cardType, i_cardNumber, i_securityCode, i_expirationMonth, i_expirationYear, null, null);
 
                 System.Threading.Thread.Sleep(5000);
-                System.Xml.XmlElement payerRecurring = (System.Xml.XmlElement)payService.getPayerRecurring(m_payUser, m_payPassword, resellerInfo.payerId);
+                System.Xml.XmlElement payerRecurring = payService.getPayerRecurring(m_payUser, m_payPassword, resellerInfo.payerId);
                 if (payerRecurring.Attributes["paymentStatus"] != null)
                 {
                     int paymentStatus = Convert.ToInt32(payerRecurring.Attributes["paymentStatus"].Value);
@@ -1482,7 +1480,7 @@ namespace MasterService
 			payService.Url = "https://billing.example/PayService.asmx";
 			payService.updatePayerBilling(m_payUser, m_payPassword, resellerInfo.payerId, "", "", "", "", "", "", "", "", "", "", "", i_cardType, i_cardNumber, i_securityCode, i_expirationMonth, i_expirationYear, null, null);
 			System.Threading.Thread.Sleep(5000);
-			System.Xml.XmlElement payerRecurring = (System.Xml.XmlElement)payService.getPayerRecurring(m_payUser, m_payPassword, resellerInfo.payerId);
+			System.Xml.XmlElement payerRecurring = payService.getPayerRecurring(m_payUser, m_payPassword, resellerInfo.payerId);
 			if (payerRecurring.Attributes["paymentStatus"] != null)
 			{
 				int paymentStatus = Convert.ToInt32(payerRecurring.Attributes["paymentStatus"].Value);
@@ -1604,7 +1602,7 @@ namespace MasterService
 			
 				businessInfo.AccountStatus = 1;
 				string strSQL = String.Format("UPDATE business_info SET account_status='1' WHERE business_id={0}", businessId);
-				DataSet dsTemp = Sql.instantCommand(strSQL);
+				Sql.instantCommand(strSQL);
 
 				BusinessInfo binfo = GetBusinessInfo(businessId);
 				BusinessInfo customerInfo = GetBusinessInfo(businessId);
@@ -1624,14 +1622,13 @@ namespace MasterService
                         svc.Url = "http://" + sourceInfo.businessDomain + "/WebService/DataBaseService.asmx";
                         string token = svc.RequestToken();
                         string phrase = "TEMPLATE_PHRASE_PLACEHOLDER";
-                        string encryptedText = "";
-                        encryptedText = cryptoManager.rsaEncrypt(token, phrase, email, customerUserInfo.UserPassword, sourceInfo.businessDbName, ((CustomerInfo)customerInfo).FromTemplateId);
-                        int status = (int)svc.SaveTemplateAs(encryptedText);
+                        string encryptedText = cryptoManager.rsaEncrypt(token, phrase, email, customerUserInfo.UserPassword, sourceInfo.businessDbName, ((CustomerInfo)customerInfo).FromTemplateId);
+                        int status = svc.SaveTemplateAs(encryptedText);
                         if (status == -1)
                         {
                             businessInfo.AccountStatus = (int)ACCOUNT_STATUS.UNVERIFY;
                             strSQL = String.Format("UPDATE business_info SET account_status='0' WHERE business_id={0}", businessId);
-                            DataSet ds = Sql.instantCommand(strSQL);
+                            Sql.instantCommand(strSQL);
                             return "Account creation FAIL.";
                         }
                     }
@@ -1639,14 +1636,14 @@ namespace MasterService
                     {
                         businessInfo.AccountStatus = (int)ACCOUNT_STATUS.UNVERIFY;
                         strSQL = String.Format("UPDATE business_info SET account_status='0' WHERE business_id={0}", businessId);
-                        DataSet ds = Sql.instantCommand(strSQL);
+                        Sql.instantCommand(strSQL);
                         return "Account creation FAIL: Can't found business server";
                     }
                 }
 
                 businessInfo.AccountStatus = 2;
                 strSQL = String.Format("UPDATE business_info SET account_status='2' WHERE business_id={0}", businessId);
-                DataSet ds1 = Sql.instantCommand(strSQL);
+                Sql.instantCommand(strSQL);
 
                 if (binfo.resellerId == 1)
                 {
@@ -1838,7 +1835,7 @@ namespace MasterService
 					ResellerInfo resellerInfo = pair.Value as ResellerInfo;
 					if (resellerInfo != null)
 					{
-						XmlElement xmlResult = ((BusinessInfo)resellerInfo).toXml(xmlResults);
+						XmlElement xmlResult = resellerInfo.toXml(xmlResults);
 						xmlResults.DocumentElement.AppendChild(xmlResult);			
 					}
 				}
@@ -1876,7 +1873,7 @@ namespace MasterService
                         {
                             continue;
                         }
-						XmlElement xmlCustomer = ((BusinessInfo)customerInfo).toXml(xmlResults);
+						XmlElement xmlCustomer = customerInfo.toXml(xmlResults);
 						xmlResults.DocumentElement.AppendChild(xmlCustomer);
                         SourceInfo sourceInfo = GetSourceInfo(customerInfo.SourceId);
                         xmlCustomer.SetAttribute("domain", sourceInfo.businessDomain);
@@ -1904,7 +1901,7 @@ namespace MasterService
 				return false;
 
             string strSQL1 = String.Format("UPDATE business_info SET business_name='{0}' WHERE business_id='{1}'", sqlText(i_resellerName), resellerInfo.BusinessId);
-            DataSet ds = Sql.instantCommand(strSQL1);
+            Sql.instantCommand(strSQL1);
 
             BusinessInfo businessInfo = m_businessInfo[resellerInfo.BusinessId] as BusinessInfo;
             businessInfo.BusinessName = i_resellerName;
@@ -1981,8 +1978,6 @@ namespace MasterService
                 privilegeId, resellerInfo.BusinessId, sqlText(i_privilegeName), sqlText(i_privilegeData));
             sql.addCommand(strSQL);
             sql.commit();
-
-            DataRow row = ds.Tables[0].Rows[0];
 
             resellerInfo.addPrivilege(privilegeId, i_privilegeName, i_privilegeData);
 			return privilegeId;
@@ -2161,7 +2156,7 @@ namespace MasterService
 					string token = svc.RequestToken();
 					string phrase = "TEMPLATE_PHRASE_PLACEHOLDER";
 					string encryptedText = cryptoManager.rsaEncrypt(token, phrase, i_userName, i_userPassword, sourceInfo.businessDbName, ((CustomerInfo)businessInfo).FromTemplateId);
-					int status = (int)svc.SaveTemplateAs(encryptedText);
+					int status = svc.SaveTemplateAs(encryptedText);
 					if (status == -1)
 						return false;
 				}
@@ -2456,7 +2451,7 @@ namespace MasterService
             }
             else if (i_paymentMethod == (int)Method_Pricing.FEATURES)
             {
-                double unroundValue = 2.8 * i_screens + 17.19 * Math.Pow((double)i_screens, 0.5);
+                double unroundValue = 2.8 * i_screens + 17.19 * Math.Pow(i_screens, 0.5);
                 amount = Math.Round(unroundValue, 2);
             }
 			return amount;

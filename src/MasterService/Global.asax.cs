@@ -35,7 +35,7 @@ namespace MasterService
             {
                 Application["eventViewer"] = new EventViewer();
             }
-            catch (System.Exception error)
+            catch (System.Exception)
             {
                 // Without an EventViewer the rest of startup never runs: no Sql, Email or UniKey
                 // init and no shared objects, so later requests find these Application entries

@@ -122,7 +122,7 @@ namespace MasterService
                         businessInfoElement.AppendChild(resellerInfoElement);
                     }
                 
-                    SourceInfo si = ((DataConnection)Application["dataConnection"]).GetSourceInfo(info.SourceId);
+                    SourceInfo si = dc.GetSourceInfo(info.SourceId);
                     if (si != null)
                     {
                         XmlElement sourceElement = si.toXml(doc);
@@ -216,7 +216,7 @@ namespace MasterService
                         businessInfoElement.AppendChild(resellerInfoElement);
                     }
 
-                    SourceInfo si = ((DataConnection)Application["dataConnection"]).GetSourceInfo(info.SourceId);
+                    SourceInfo si = dc.GetSourceInfo(info.SourceId);
                     if (si != null)
                     {
                         XmlElement sourceElement = si.toXml(doc);
@@ -360,7 +360,7 @@ namespace MasterService
                     customerInfoElement.AppendChild(resellerInfoElement);
                 }
                 
-                SourceInfo si = ((DataConnection)Application["dataConnection"]).GetSourceInfo(ci.SourceId);
+                SourceInfo si = dc.GetSourceInfo(ci.SourceId);
                 if (si != null)
                 {
                     XmlElement sourceElement = si.toXml(doc);
@@ -371,7 +371,7 @@ namespace MasterService
                 XmlElement sourcesElement = doc.CreateElement("Sources");
                 customerInfoElement.AppendChild(sourcesElement);
 
-                foreach (DictionaryEntry de in ((DataConnection)Application["dataConnection"]).getSources())
+                foreach (DictionaryEntry de in dc.getSources())
                 {
                     si = (SourceInfo)de.Value;
                     XmlElement sourceElement = si.toXml(doc);
@@ -381,7 +381,7 @@ namespace MasterService
                 XmlElement appsElement = doc.CreateElement("Apps");
                 customerInfoElement.AppendChild(appsElement);
 
-                foreach (DictionaryEntry de in ((DataConnection)Application["dataConnection"]).getApps())
+                foreach (DictionaryEntry de in dc.getApps())
                 {
                     App app = (App)de.Value;
                     if (app.isSupported(version) == false)
@@ -959,7 +959,7 @@ namespace MasterService
                 BusinessUserInfo businessUserInfo = dc.getBusinessUserInfo(userName, password);
 
                 if (businessUserInfo.BusinessId == 1)
-                    return ((DataConnection)Application["dataConnection"]).GetResellers();
+                    return dc.GetResellers();
             }
             catch (System.Exception ex)
             {
