@@ -229,7 +229,7 @@ namespace MasterService
             m_allowSharing = i_allowSharing;
             m_adNetCustomerId = i_adNetCustomerId;
             m_adNetCustomerToken = i_adNetCustomerToken;
-            m_applicationId = 2;
+            m_applicationId = (int)BusinessAccountType.CUSTOMER;
         }
 
         public int FromTemplateId
@@ -385,7 +385,7 @@ namespace MasterService
             m_providerId = i_providerId;
             m_themes = i_themes;
             m_customStudio = i_customStudio;
-            m_applicationId = 3;  // FOR RESELLER
+            m_applicationId = (int)BusinessAccountType.RESELLER;
             m_useWhiteLabel = i_useWhiteLabel;
 
             m_defaultPrivilegeId = i_defaultPrivilegeId;
@@ -661,7 +661,7 @@ namespace MasterService
             String i_customStudio, int i_defaultPrivilegeId, int i_themeId, int i_adNetAccountId, string i_adNetAccountToken, DateTime i_lastLoginTime)
             : base(i_providerId, i_themes, i_businessId, i_businessName, i_sourceId, i_businessDescription, i_accountStatus, i_resellerId, i_payerId, i_archiveState, i_customStudio, true, i_defaultPrivilegeId, i_themeId, i_adNetAccountId, i_adNetAccountToken, 0, i_lastLoginTime)
         {
-            m_applicationId = 1;  // FOR ADMININSTRATOR
+            m_applicationId = 1;  // FOR ADMINISTRATOR
 
         }
     }

@@ -54,7 +54,7 @@ namespace MasterService
 
             int totalBytesToEncrypt = dataToEncrypt.Length;
             int numberOfBlocks = totalBytesToEncrypt / maxBlockSize;
-            byte[] encryptedBytes = new byte[(numberOfBlocks + 1) * 128];
+            byte[] encryptedBytes = new byte[(numberOfBlocks + 1) * blockSize];
             //Process blocks of bytes to be encrypted as size = "blockSize" given by RSAKeyValue
             for (int intIndex = 0; intIndex <= numberOfBlocks; intIndex++)
             {
@@ -64,7 +64,7 @@ namespace MasterService
                         : totalBytesToEncrypt - maxBlockSize * intIndex];
                 Buffer.BlockCopy(dataToEncrypt, maxBlockSize * intIndex, bytesToEncrypt, 0, bytesToEncrypt.Length);
                 byte[] encryptedBytesPart = rsaCryptoServiceProvider.Encrypt(bytesToEncrypt, false);
-                Buffer.BlockCopy(encryptedBytesPart, 0, encryptedBytes, 128 * intIndex, 128);
+                Buffer.BlockCopy(encryptedBytesPart, 0, encryptedBytes, blockSize * intIndex, blockSize);
             }
 
             return Convert.ToBase64String(encryptedBytes);

@@ -283,7 +283,7 @@ namespace MasterService
 			foreach (DataRow row in ds.Tables[0].Rows)
 			{
                 int businessId = (int)row["business_id"];
-                int appId = row["application_id"] is DBNull ? 2 : (int)row["application_id"];
+                int appId = row["application_id"] is DBNull ? (int)BusinessAccountType.CUSTOMER : (int)row["application_id"];
                 int fromTemplateId = row["from_template_id"] is DBNull ? -1 : (int)row["from_template_id"];
                 int maxMonitors = row["max_monitors"] is DBNull ? 1000 : (int)row["max_monitors"];
                 int maxDataStorage = row["max_data_storage"] is DBNull ? 25 : (int)row["max_data_storage"];
@@ -312,16 +312,16 @@ namespace MasterService
 				
                 DateTime lastLoginTime = row["last_login_time"] is DBNull ? new DateTime(2012, 07, 01) : (DateTime)row["last_login_time"];
 
-                if (appId == 2)
+                if (appId == (int)BusinessAccountType.CUSTOMER)
 				{
 					int adNetCustomerId = row["adnet_customer_id"] is DBNull ? -1 : (int)row["adnet_customer_id"];
 					string adNetCustomerToken = row["adnet_customer_token"] is DBNull ? null : (string)row["adnet_customer_token"];
                     addCustomer(businessId, row["business_name"] as string, (int)row["source_id"], row["business_description"] as string, (int)row["account_status"], resellerId, payerId, archive_state, maxMonitors, maxDataStorage, fromTemplateId, studioType, webToken, allowSharing, adNetCustomerId, adNetCustomerToken, lastLoginTime);
 				}
-				else if (appId == 3)
+				else if (appId == (int)BusinessAccountType.RESELLER)
 				{
                     resellerId = 1;
-                    int pricingMethod = row["pricing_method"] is DBNull ? 1 : (int)row["pricing_method"];
+                    int pricingMethod = row["pricing_method"] is DBNull ? (int)Method_Pricing.ACCOUNTS : (int)row["pricing_method"];
                     
                     int privilege_id = -1;
 					bool privilegeIdIsNull = (row["default_privilege_id"] is DBNull);
@@ -1131,11 +1131,11 @@ namespace MasterService
 			if (userInfo != null)
 			{
 				BusinessInfo businessInfo = GetBusinessInfo(userInfo.BusinessId);
-				if (businessInfo.AccountStatus == 0)
+				if (businessInfo.AccountStatus == (int)ACCOUNT_STATUS.UNVERIFY)
 				{
 					sendEmailVerification(userInfo.BusinessId, i_userName, false, i_resellerId);
 				}
-				if (businessInfo.AccountStatus == 0 || businessInfo.AccountStatus == 1)
+				if (businessInfo.AccountStatus == (int)ACCOUNT_STATUS.UNVERIFY || businessInfo.AccountStatus == (int)ACCOUNT_STATUS.VERIFY)
 				{
 					strSQL = String.Format("UPDATE users SET user_password='{0}' WHERE user_id='{1}'", sqlText(i_userPassword), sqlText(i_userName));
                     Sql.instantCommand(strSQL);
@@ -1456,7 +1456,7 @@ namespace MasterService
                     int paymentStatus = Convert.ToInt32(payerRecurring.Attributes["paymentStatus"].Value);
                     if (paymentStatus == 1)
                     {
-                        resellerInfo.AccountStatus = 4;
+                        resellerInfo.AccountStatus = (int)ACCOUNT_STATUS.BLOCKING;
                         strSQL = String.Format("UPDATE business_info SET account_status='4' WHERE business_id={0}", businessId);
                         Sql.instantCommand(strSQL);
                     }
@@ -1486,7 +1486,7 @@ namespace MasterService
 				int paymentStatus = Convert.ToInt32(payerRecurring.Attributes["paymentStatus"].Value);
 				if (paymentStatus == 1)
 				{
-					resellerInfo.AccountStatus = 4;
+					resellerInfo.AccountStatus = (int)ACCOUNT_STATUS.BLOCKING;
 					string strSQL = String.Format("UPDATE business_info SET account_status='4' WHERE business_id={0}", resellerInfo.BusinessId);
                     Sql.instantCommand(strSQL);
 					return 0;
@@ -1590,7 +1590,7 @@ namespace MasterService
 			if (businessInfo == null)
 			{
 				return "Account Verification Fail: the account does not exist anymore!";
-			} if (businessInfo.AccountStatus > 0)
+			} if (businessInfo.AccountStatus > (int)ACCOUNT_STATUS.UNVERIFY)
 			{
 				return "Thanks, Account Already Verified!";
 			} else {
@@ -1600,7 +1600,7 @@ namespace MasterService
 					return "Account Verification Fail: the account mail does not match";
 				}
 			
-				businessInfo.AccountStatus = 1;
+				businessInfo.AccountStatus = (int)ACCOUNT_STATUS.VERIFY;
 				string strSQL = String.Format("UPDATE business_info SET account_status='1' WHERE business_id={0}", businessId);
 				Sql.instantCommand(strSQL);
 
@@ -1641,7 +1641,7 @@ namespace MasterService
                     }
                 }
 
-                businessInfo.AccountStatus = 2;
+                businessInfo.AccountStatus = (int)ACCOUNT_STATUS.ACTIVE;
                 strSQL = String.Format("UPDATE business_info SET account_status='2' WHERE business_id={0}", businessId);
                 Sql.instantCommand(strSQL);
 
@@ -2095,7 +2095,7 @@ namespace MasterService
 			if (userInfo != null)
 			{
 				businessInfo = GetBusinessInfo(userInfo.BusinessId);
-				if (businessInfo.AccountStatus == 0 || businessInfo.AccountStatus == 1)
+				if (businessInfo.AccountStatus == (int)ACCOUNT_STATUS.UNVERIFY || businessInfo.AccountStatus == (int)ACCOUNT_STATUS.VERIFY)
 				{
                     strSQL = String.Format("UPDATE users SET user_password='{0}' WHERE user_id='{1}'", sqlText(i_userPassword), sqlText(i_userName));
                     Sql.instantCommand(strSQL); 
@@ -2143,7 +2143,7 @@ namespace MasterService
 			}
 			strSQL = String.Format("UPDATE business_info SET account_status='1' WHERE business_id={0}", newBusinessId);
             Sql.instantCommand(strSQL);
-            businessInfo.AccountStatus = 1;
+            businessInfo.AccountStatus = (int)ACCOUNT_STATUS.VERIFY;
 
 			if (businessInfo is CustomerInfo)
 			{
@@ -2164,7 +2164,7 @@ namespace MasterService
 
             strSQL = String.Format("UPDATE business_info SET account_status='2' WHERE business_id={0}", newBusinessId);
             Sql.instantCommand(strSQL);
-            businessInfo.AccountStatus = 2;
+            businessInfo.AccountStatus = (int)ACCOUNT_STATUS.ACTIVE;
 
             return true;
 		}

@@ -181,7 +181,7 @@ namespace MasterService
                 int serialNumber = System.Convert.ToInt32(dataArray[4]);
 
                 result = ((DataConnection)Application["dataConnection"]).CreateResellerAccount(
-                    userName, password, businessName, true, 1
+                    userName, password, businessName, true, (int)Method_Pricing.ACCOUNTS
                     );
 
             }
