@@ -48,7 +48,6 @@ namespace MasterService
             try
             {
                 Log.Info("=== MasterService Application_Start ===");
-                Log.Info("Version: 2026-02-05-v3-API-ANOMALY-DETECTION");
                 
                 // Log diagnostics about the environment
                 Diagnostics.LogSnapshot("Application_Start");
