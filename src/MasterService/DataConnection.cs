@@ -1071,13 +1071,13 @@ namespace MasterService
 
 		public string ByteArrayToHexString(byte[] Bytes)
 		{
-			string hexHash = "0123456789ABCDEF";
+			string hexDigits = "0123456789ABCDEF";
 			StringBuilder Result = new StringBuilder();
 
 			foreach (byte B in Bytes)
 			{
-				Result.Append(hexHash[B >> 4]);
-				Result.Append(hexHash[B & 0xF]);
+				Result.Append(hexDigits[B >> 4]);
+				Result.Append(hexDigits[B & 0xF]);
 			}
 			return Result.ToString();
 		}
