@@ -45,6 +45,6 @@ public partial class CreateResellerRecurringSuccess : System.Web.UI.Page
 
     // now that the user has approved the paypal charges, call web service to create the recurring profile
     String description = String.Format("ResellerId {0}", resellerId);
-    string profileID = payService.createPaypalRecurringProfile(payAdminUser, payAdminPassword, token, DateTime.Now, 99, description, info.payerId);
+    payService.createPaypalRecurringProfile(payAdminUser, payAdminPassword, token, DateTime.Now, 99, description, info.payerId);
   }
 }

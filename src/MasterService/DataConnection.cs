@@ -1311,7 +1311,7 @@ namespace MasterService
              try
              {
                  System.Net.WebClient client = new System.Net.WebClient();
-                 string responseText = client.DownloadString(String.Format("https://ads-network.example/adNetCustomer.ashx?command=delete&adNetCustomerId={0}&adNetCustomerToken={1}", i_adNetCustomerId, i_adNetCustomerToken));
+                 client.DownloadString(String.Format("https://ads-network.example/adNetCustomer.ashx?command=delete&adNetCustomerId={0}&adNetCustomerToken={1}", i_adNetCustomerId, i_adNetCustomerToken));
              }
              catch (Exception) { }
          }

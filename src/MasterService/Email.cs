@@ -102,20 +102,6 @@ namespace MasterService
                 }
                 else
                 {
-                    string url = "https://pay.service.example:8443/post.ashx";
-                    System.Net.HttpWebRequest httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
-
-                    string postData = string.Format(@"{{
-                        ""password"": ""{0}"",
-                        ""from"": ""sender@mail.example"",
-                        ""to"": ""{1}"",
-                        ""subject"": ""{2}"",
-                        ""content"": ""{3}"",
-                        ""validate"": ""false"",
-                        ""asText"": ""true""
-                        }}",
-                        json(m_password), json(i_to), json(i_subject), json(i_body));
-
                     string encodedString = string.Format("{{\"password\": \"{0}\",\"from\": \"sender@mail.example\",\"to\": \"{1}\",\"subject\": \"{2}\",\"content\": \"{3}\"}}",
                         json(m_password), json(i_to), json(i_subject), json(i_body));
 
